@@ -351,6 +351,8 @@ namespace ALLALIX.Core.Certificate
             ReloadAllCertificates();
         }
 
+        public sealed override void AddCertificate(X509Certificate2 certificate, StoreName storeName, StoreLocation storeLocation, bool overwrite = false) => AddCertificate(certificate, overwrite);
+
         /// <summary>
         /// Removes the entry whose alias is derived from the certificate with the same rule as
         /// AddCertificate, then forces a reload.
