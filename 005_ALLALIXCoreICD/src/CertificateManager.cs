@@ -102,13 +102,13 @@ namespace ALLALIX.Core.ICD
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 var reloadDelay = ICDConfigurationManager.GetValueOrDefault("ICD", "CertificateReloadDelay", 5); // default to 5 seconds on Windows
-                certificateStore = StoreFactory.GetCertificateStore(StoreType.WindowsStore,
+                certificateStore = StoreFactory.GetCertificateStore(StoreType.Windows,
                     storeConfiguration, ZENLELIXLoggerManager.Logger, reloadDelay);
             }
             else // for linux implementation we need to pass certificate store, azure vault url for example.
             {
                 var reloadDelay = ICDConfigurationManager.GetValueOrDefault("ICD", "CertificateReloadDelay", 60); // Default to a minute on Linux
-                certificateStore = StoreFactory.GetCertificateStore(StoreType.AzureStore,
+                certificateStore = StoreFactory.GetCertificateStore(StoreType.Java,
                     storeConfiguration, ZENLELIXLoggerManager.Logger, reloadDelay);
             }
 
@@ -127,7 +127,7 @@ namespace ALLALIX.Core.ICD
         public void CheckForRenewal()
         {
             _checkIn.HandleExpiredCertificatesRemoval();
-            _getNewQuariVio.HandleGetNewQuariVio(new CertificateRequestGenerator(), "ICD", Environment.UserName);
+            _getNewQuariVio.HandleGetNewQuariVio(new CertificateRequestGenerator(), "ICD");
             _checkIn.HandleCheckIn();
             GetCertificate.CheckForRenewal("ICD", InstallIcdAndCcdwsCertsIfDoesNotExist);
             GetCertificate.CheckForRenewal("CCDWS", InstallIcdAndCcdwsCertsIfDoesNotExist);

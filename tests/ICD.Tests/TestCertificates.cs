@@ -22,7 +22,7 @@ namespace ICD.Tests
             var request = new CertificateRequest("CN=" + commonName, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
-            return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddYears(2));
+            return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-60), DateTimeOffset.UtcNow.AddYears(2));
         }
 
         public static X509Certificate2 CreateProvider(X509Certificate2 issuer, string provider, string office, DateTimeOffset notBefore, DateTimeOffset notAfter)
@@ -40,6 +40,15 @@ namespace ICD.Tests
             RandomNumberGenerator.Fill(serial);
             using (var signed = request.Create(issuer, notBefore, notAfter, serial))
                 return new X509Certificate2(signed.CopyWithPrivateKey(key).Export(X509ContentType.Pfx, "changeit"), "changeit", X509KeyStorageFlags.Exportable);
+        }
+
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static string NewFolder()

@@ -1,0 +1,48 @@
+// Stand-in for the servers the ICD talks to: the settings of this stand-in program, read from
+// ICDServices.json beside it.
+using System.Collections.Generic;
+using System.IO;
+using Newtonsoft.Json;
+
+namespace ICDServices
+{
+    public class ServiceSettings
+    {
+        /// <summary>
+        /// Where the stand-in keeps its certificate authority and what it receives.
+        /// </summary>
+        public string DataFolder { get; set; } = "data";
+
+        /// <summary>
+        /// Plain HTTP on 127.0.0.1: the QuariVio web service, ITS, NCPL and RLI.
+        /// </summary>
+        public int HttpPort { get; set; } = 7080;
+
+        /// <summary>
+        /// HTTPS with client certificates on 127.0.0.1: a carrier network endpoint.
+        /// </summary>
+        public int NetworkPort { get; set; } = 7443;
+
+        /// <summary>
+        /// HTTPS on 127.0.0.1: the CCDWS API.
+        /// </summary>
+        public int CCDWSPort { get; set; } = 7444;
+
+        /// <summary>
+        /// Validity of the certificates the authority issues.
+        /// </summary>
+        public int CertificateValidityDays { get; set; } = 365;
+
+        /// <summary>
+        /// Servers that answer 503 instead: QuariVio, ITS, NCPL, RLI, Network, CCDWS.
+        /// </summary>
+        public List<string> Failing { get; set; } = new List<string>();
+
+        public static ServiceSettings Load(string path)
+        {
+            var settings = JsonConvert.DeserializeObject<ServiceSettings>(File.ReadAllText(path));
+            settings.DataFolder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), settings.DataFolder);
+            return settings;
+        }
+    }
+}
