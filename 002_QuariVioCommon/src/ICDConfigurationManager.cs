@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Configuration;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace QuariVio.Common
@@ -97,6 +98,25 @@ namespace QuariVio.Common
             // The configuration library joins section and key with ":", so this reads the same
             // value as GetValue("section:key").
             return Configuration.GetSection(section)[key];
+        }
+
+        /// <summary>
+        /// Returns the specified configuration value converted to the type of defaultValue, or
+        /// defaultValue when the key is missing or its value does not convert.
+        /// </summary>
+        public static T GetValueOrDefault<T>(string section, string key, T defaultValue)
+        {
+            var value = GetValueFromSection(section, key);
+            if (string.IsNullOrWhiteSpace(value))
+                return defaultValue;
+            try
+            {
+                return (T)Convert.ChangeType(value.Trim(), typeof(T), CultureInfo.InvariantCulture);
+            }
+            catch (Exception)
+            {
+                return defaultValue;
+            }
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ using System.Timers;
 using System.Linq;
 using System.Collections.Generic;
 using QuariVio.Common;
-using ZENLELIX.OMS.Payload.Common;
+using ALLALIX.Core.ICD.Diagnostic;
 using ALLALIX.Core.ICD.ITS;
 using ALLALIX.Core.ICD.Restrictions;
 using CDAnetMessage;

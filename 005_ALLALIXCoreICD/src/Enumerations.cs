@@ -21,7 +21,8 @@ namespace ALLALIX.Core.ICD
     public enum TransmissionMethod
     {
         File = 0,
-        API = 1
+        API = 1,
+        ClaimFailuresInclude = 2
     }
 
 

@@ -52,7 +52,7 @@ namespace ALLALIX.ICD.MACOS
 
                 //For local Kestrel end points we signify a transport by seeting a non zero value on the appropriate web method
                 TransactionDetail transaction = new(payload, ClaimProcessor.InstallationId, ICDInstance.ClaimProcessor.ITSHelper);
-                transaction.TransmissionMethod = TransmissionMethod.Web;
+                transaction.TransmissionMethod = TransmissionMethod.API;
                 if (transaction.CdaMsg is CDAnetMessage.InvalidTransaction)
                 {
                     ZENLELIXLoggerManager.Logger.Error($"Received transaction payload is invalid, Payload: {payload}");

@@ -1,5 +1,6 @@
-// Stand-in for the QuariVio web service's certificate part: registration and renewal of provider
-// certificates from a CSR, check-in, and the ICD and CCDWS server certificates.
+// Stand-in for the QuariVio web service: registration and renewal of provider certificates from a
+// CSR, check-in, the ICD and CCDWS server certificates, error code details, restriction lists,
+// blacklisted providers and ITS mappings (the last four from its data files).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,10 +34,14 @@ namespace ICDServices
             host.Map(Server, "/api/GetNewQuariVio", (context, body) => GetNewQuariVio(host, JObject.Parse(body)));
             host.Map(Server, "/api/CheckIn", (context, body) =>
             {
-                lock (Sync)
-                    File.AppendAllText(host.DataFile("checkins.log"), JObject.Parse(body).ToString(Formatting.None) + Environment.NewLine);
+                host.Keep("checkins.log", body);
                 return new { Received = true };
             });
+            host.Map(Server, "/api/GetErrorCodeDetails", (context, body) =>
+                new { data = JToken.Parse(File.ReadAllText(host.DataFile("errorcodedetails.json"))), errorCodeDetailsHash = host.Hash("errorcodedetails.json") });
+            host.Map(Server, "/api/GetRestrictedList", (context, body) => JToken.Parse(File.ReadAllText(host.DataFile("restrictions.json"))));
+            host.Map(Server, "/api/GetBlacklistedProviders", (context, body) => JToken.Parse(File.ReadAllText(host.DataFile("blacklistedproviders.json"))));
+            host.Map(Server, "/api/GetITSMappings", (context, body) => JToken.Parse(File.ReadAllText(host.DataFile("itsmappings.json"))));
             host.Map(Server, "/api/GetCertificate", (context, body) =>
             {
                 var request = JObject.Parse(body);

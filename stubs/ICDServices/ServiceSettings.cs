@@ -34,6 +34,12 @@ namespace ICDServices
         public int CertificateValidityDays { get; set; } = 365;
 
         /// <summary>
+        /// The backup carrier list ITS names (ncpl-backup-&lt;id&gt;.json in the data folder); 0 for
+        /// none.
+        /// </summary>
+        public int NcplBackupId { get; set; }
+
+        /// <summary>
         /// Servers that answer 503 instead: QuariVio, ITS, NCPL, RLI, Network, CCDWS.
         /// </summary>
         public List<string> Failing { get; set; } = new List<string>();

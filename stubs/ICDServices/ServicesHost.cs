@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace ICDServices
 {
@@ -23,8 +24,16 @@ namespace ICDServices
         {
             Settings = settings;
             Directory.CreateDirectory(settings.DataFolder);
+            // The data files a server answers from start as the samples beside the program.
+            foreach (var sample in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Data"), "*.json"))
+            {
+                var dataFile = DataFile(Path.GetFileName(sample));
+                if (!File.Exists(dataFile))
+                    File.Copy(sample, dataFile);
+            }
             Authority = new CertificateAuthority(settings.DataFolder);
             QuariVioService.Register(this);
+            ItsService.Register(this);
         }
 
         public ServiceSettings Settings { get; }
@@ -46,6 +55,27 @@ namespace ICDServices
             routes[path] = new Route { Server = server, Handler = handler };
 
         public string DataFile(string name) => Path.Combine(Settings.DataFolder, name);
+
+        private static readonly object KeepSync = new object();
+
+        /// <summary>
+        /// Keeps what a server received, one line of JSON a request, in a data file.
+        /// </summary>
+        public void Keep(string name, string json)
+        {
+            lock (KeepSync)
+                File.AppendAllText(DataFile(name), JsonConvert.DeserializeObject<JToken>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }).ToString(Formatting.None) + Environment.NewLine);
+        }
+
+        /// <summary>
+        /// SHA-256, lower-case hex, of a data file's compact JSON.
+        /// </summary>
+        public string Hash(string name)
+        {
+            var compact = JToken.Parse(File.ReadAllText(DataFile(name))).ToString(Formatting.None);
+            using (var sha256 = System.Security.Cryptography.SHA256.Create())
+                return Convert.ToHexString(sha256.ComputeHash(Encoding.UTF8.GetBytes(compact))).ToLowerInvariant();
+        }
 
         public void Start()
         {

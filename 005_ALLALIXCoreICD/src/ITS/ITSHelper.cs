@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZENLELIX.Common;
 using QuariVio.Common;
-using ALLALIX.Core.Models.Token;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography.X509Certificates;
 using CDAnetMessage;
 using CDAnetMessage.Version2;
-using ZENLELIX.BridgeClient;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
 
