@@ -21,8 +21,8 @@ namespace ALLALIX.Core.Certificate
         public BaseCertificateStore(Logger logger, int certificateReloadDelay)
         {
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-            // certificateReloadDelay is in minutes; 5 gives a TTL of 00:05:00.
-            _certificateReloadTtl = TimeSpan.FromMinutes(certificateReloadDelay);
+            // certificateReloadDelay is in seconds, as its callers give it; 5 gives a TTL of 00:00:05.
+            _certificateReloadTtl = TimeSpan.FromSeconds(certificateReloadDelay);
         }
 
         public IReadOnlyList<X509Certificate2> Certificates => _snapshot.All;

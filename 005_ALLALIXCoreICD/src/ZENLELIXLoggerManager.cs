@@ -51,6 +51,7 @@ namespace ALLALIX.Core.ICD
                         ICDConfigurationManager.GetValueFromSection("ICD", "ClaimsFolder"),
                         int.TryParse(ICDConfigurationManager.GetValueFromSection("ICD", "LogRetentionDays"), out int retentionDays) ? retentionDays : 7,
                         bool.TryParse(ICDConfigurationManager.GetValueFromSection("ICD", "EnableDebugLogs"), out bool debug) && debug, 10);
+                    _loggerInstance.DeleteLogFiles();
                 }
             }
             catch (Exception ex)

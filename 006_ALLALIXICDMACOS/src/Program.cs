@@ -106,7 +106,7 @@ namespace ALLALIX.ICD.MACOS
                 //2. If not found in ini, generate a new id and add it to ini file.
                 string INIFilePath = AppDomain.CurrentDomain.BaseDirectory + "ICD.ini";
                 var iniParser = FileIniCustomDataParser.GetParser();
-                var data = iniParser.ReadFile("ICD.ini");
+                var data = iniParser.ReadFile(INIFilePath);
                 string installationId = Guid.NewGuid().ToString();
                 data["ICD"]["InstallationID"] = installationId;
                 iniParser.WriteFile(INIFilePath, data, null);

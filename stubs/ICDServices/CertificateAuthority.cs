@@ -14,12 +14,20 @@ namespace ICDServices
         private const string ClientAuthentication = "1.3.6.1.5.5.7.3.2";
         private const string ServerAuthentication = "1.3.6.1.5.5.7.3.1";
 
-        public CertificateAuthority(string dataFolder)
+        /// <summary>
+        /// baseUrl is where the stand-in serves the CA certificates (/ca/root.cer, /ca/ca.cer): every
+        /// certificate names its issuer's there (Authority Information Access), so that a TLS peer
+        /// completes the chain.
+        /// </summary>
+        public CertificateAuthority(string dataFolder, string baseUrl)
         {
             Directory.CreateDirectory(dataFolder);
-            Root = LoadOrCreate(Path.Combine(dataFolder, "root.pfx"), "CN=CanDentAssocROOTCA", null);
-            Issuer = LoadOrCreate(Path.Combine(dataFolder, "ca.pfx"), "CN=CanDentAssocCA", Root);
+            IssuerUrl = baseUrl + "/ca/ca.cer";
+            Root = LoadOrCreate(Path.Combine(dataFolder, "root.pfx"), "CN=CanDentAssocROOTCA", null, null);
+            Issuer = LoadOrCreate(Path.Combine(dataFolder, "ca.pfx"), "CN=CanDentAssocCA", Root, baseUrl + "/ca/root.cer");
         }
+
+        private string IssuerUrl { get; }
 
         public X509Certificate2 Root { get; }
 
@@ -36,6 +44,7 @@ namespace ICDServices
             var request = new CertificateRequest(new X500DistinguishedName(subject), csr.PublicKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
             request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid(ClientAuthentication) }, false));
+            request.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension(null, new[] { IssuerUrl }));
             return request.Create(Issuer, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(validityDays), NewSerial());
         }
 
@@ -52,11 +61,27 @@ namespace ICDServices
             names.AddIpAddress(System.Net.IPAddress.Loopback);
             names.AddDnsName("localhost");
             request.CertificateExtensions.Add(names.Build());
+            request.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension(null, new[] { IssuerUrl }));
             using (var certificate = request.Create(Issuer, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(validityDays), NewSerial()))
                 return new X509Certificate2(certificate.CopyWithPrivateKey(key).Export(X509ContentType.Pfx), (string)null, X509KeyStorageFlags.Exportable);
         }
 
-        private static X509Certificate2 LoadOrCreate(string path, string subject, X509Certificate2 signer)
+        /// <summary>
+        /// Whether the certificate chains to this authority's root.
+        /// </summary>
+        public bool IsIssued(X509Certificate2 certificate)
+        {
+            using (var chain = new X509Chain())
+            {
+                chain.ChainPolicy.ExtraStore.Add(Issuer);
+                chain.ChainPolicy.ExtraStore.Add(Root);
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+                return chain.Build(certificate) && chain.ChainElements[chain.ChainElements.Count - 1].Certificate.Thumbprint == Root.Thumbprint;
+            }
+        }
+
+        private static X509Certificate2 LoadOrCreate(string path, string subject, X509Certificate2 signer, string signerUrl)
         {
             if (File.Exists(path))
                 return new X509Certificate2(File.ReadAllBytes(path), (string)null, X509KeyStorageFlags.Exportable);
@@ -66,6 +91,8 @@ namespace ICDServices
             request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, signer != null, 0, true));
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
             request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
+            if (signerUrl != null)
+                request.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension(null, new[] { signerUrl }));
             var notBefore = DateTimeOffset.UtcNow.AddDays(-1);
             var certificate = signer == null
                 ? request.CreateSelfSigned(notBefore, notBefore.AddYears(20))

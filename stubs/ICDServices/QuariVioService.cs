@@ -31,6 +31,8 @@ namespace ICDServices
 
         public static void Register(ServicesHost host)
         {
+            host.Map(Server, "/ca/root.cer", (context, body) => Certificate(context, host.Authority.Root));
+            host.Map(Server, "/ca/ca.cer", (context, body) => Certificate(context, host.Authority.Issuer));
             host.Map(Server, "/api/GetNewQuariVio", (context, body) => GetNewQuariVio(host, JObject.Parse(body)));
             host.Map(Server, "/api/CheckIn", (context, body) =>
             {
@@ -55,6 +57,13 @@ namespace ICDServices
                 var certificate = host.Authority.IssueServerCertificate(issuedTo, host.Settings.CertificateValidityDays);
                 return new { CertificateResponse = Convert.ToBase64String(certificate.Export(X509ContentType.Pfx, password)), Password = password };
             });
+        }
+
+        private static object Certificate(Microsoft.AspNetCore.Http.HttpContext context, X509Certificate2 certificate)
+        {
+            context.Response.ContentType = "application/pkix-cert";
+            context.Response.Body.Write(certificate.RawData, 0, certificate.RawData.Length);
+            return null;
         }
 
         private static object GetNewQuariVio(ServicesHost host, JObject request)

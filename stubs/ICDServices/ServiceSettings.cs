@@ -29,6 +29,18 @@ namespace ICDServices
         public int CCDWSPort { get; set; } = 7444;
 
         /// <summary>
+        /// The name of the CCDWS API's server certificate ([ICD] CCDWSAPICertificate).
+        /// </summary>
+        public string CCDWSCertificateName { get; set; } = "CCDWSLocal";
+
+        /// <summary>
+        /// CCDWS network folders ([Networks] of ICD.ini) and the file names used there.
+        /// </summary>
+        public List<string> CCDWSFolders { get; set; } = new List<string>();
+        public string InputFileName { get; set; } = "claim";
+        public string OutputFileName { get; set; } = "response";
+
+        /// <summary>
         /// Validity of the certificates the authority issues.
         /// </summary>
         public int CertificateValidityDays { get; set; } = 365;

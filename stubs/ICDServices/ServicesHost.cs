@@ -10,6 +10,7 @@ using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -31,9 +32,10 @@ namespace ICDServices
                 if (!File.Exists(dataFile))
                     File.Copy(sample, dataFile);
             }
-            Authority = new CertificateAuthority(settings.DataFolder);
+            Authority = new CertificateAuthority(settings.DataFolder, "http://127.0.0.1:" + settings.HttpPort);
             QuariVioService.Register(this);
             ItsService.Register(this);
+            CarrierService.Register(this);
         }
 
         public ServiceSettings Settings { get; }
@@ -80,7 +82,17 @@ namespace ICDServices
         public void Start()
         {
             hosts.Add(StartHost(Settings.HttpPort, null));
+            hosts.Add(StartHost(Settings.NetworkPort, listen => listen.UseHttps(new HttpsConnectionAdapterOptions
+            {
+                ServerCertificate = Authority.IssueServerCertificate("127.0.0.1", Settings.CertificateValidityDays),
+                ClientCertificateMode = ClientCertificateMode.RequireCertificate,
+                ClientCertificateValidation = (certificate, chain, errors) => Authority.IsIssued(certificate)
+            })));
+            hosts.Add(StartHost(Settings.CCDWSPort, listen => listen.UseHttps(Authority.IssueServerCertificate(Settings.CCDWSCertificateName, Settings.CertificateValidityDays))));
+            folderResponder = new System.Threading.Timer(_ => CarrierService.AnswerNetworkFolders(this), null, 0, 500);
         }
+
+        private System.Threading.Timer folderResponder;
 
         /// <summary>
         /// A host on 127.0.0.1; with a configure action, Kestrel's listen options are set by it
@@ -127,7 +139,7 @@ namespace ICDServices
             }
             if (result is string text)
             {
-                context.Response.ContentType = "text/plain";
+                context.Response.ContentType = context.Response.ContentType ?? "text/plain";
                 await context.Response.WriteAsync(text);
             }
             else if (result != null)
@@ -139,6 +151,7 @@ namespace ICDServices
 
         public void Dispose()
         {
+            folderResponder?.Dispose();
             foreach (var host in hosts)
             {
                 host.StopAsync(TimeSpan.FromSeconds(5)).Wait();

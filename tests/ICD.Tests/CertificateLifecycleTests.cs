@@ -25,7 +25,7 @@ namespace ICD.Tests
         public CertificateLifecycleTests()
         {
             var port = TestCertificates.FreePort();
-            services = new ServicesHost(new ServiceSettings { DataFolder = Path.Combine(folder, "services"), HttpPort = port });
+            services = new ServicesHost(new ServiceSettings { DataFolder = Path.Combine(folder, "services"), HttpPort = port, NetworkPort = TestCertificates.FreePort(), CCDWSPort = TestCertificates.FreePort() });
             services.Start();
             url = "http://127.0.0.1:" + port;
             keystore = Path.Combine(folder, "icd.jks");

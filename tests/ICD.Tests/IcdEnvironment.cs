@@ -54,6 +54,8 @@ namespace ICD.Tests
                 NetworkPort = TestCertificates.FreePort(),
                 CCDWSPort = TestCertificates.FreePort()
             };
+            Settings.CCDWSFolders.Add(Path.Combine(Folder, "ccdws", "CCD1"));
+            Directory.CreateDirectory(Settings.CCDWSFolders[0]);
             Directory.CreateDirectory(Settings.DataFolder);
             File.WriteAllText(Path.Combine(Settings.DataFolder, "ncpl.json"), Ncpl("INS"));
             Services = new ServicesHost(Settings);
