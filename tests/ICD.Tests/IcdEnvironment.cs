@@ -61,8 +61,9 @@ namespace ICD.Tests
             Services = new ServicesHost(Settings);
             Services.Start();
 
-            IniPath = Path.Combine(Folder, "ICD.ini");
-            File.WriteAllText(IniPath, IniText(Path.Combine(RepositoryRoot, "006_ALLALIXICDMACOS", "src", "ICD.ini")));
+            // Beside the program, where a hosted ICDInstance watches it.
+            IniPath = Path.Combine(AppContext.BaseDirectory, "ICD.ini");
+            File.WriteAllText(IniPath, IniText(Folder, InstallationId, TestCertificates.FreePort()));
             Directory.CreateDirectory(ClaimsFolder);
             ICDConfigurationManager.Init(IniPath);
 
@@ -80,15 +81,20 @@ namespace ICD.Tests
         public string QuariVioUrl => "http://127.0.0.1:" + Settings.HttpPort;
 
         /// <summary>
-        /// The shipped ICD.ini, its paths and ports moved to this installation.
+        /// The shipped ICD.ini, its paths moved to a folder and its URLs to the stand-in.
         /// </summary>
-        public string IniText(string shippedIni) => File.ReadAllText(shippedIni)
-            .Replace("/tmp/ICD", Folder)
+        public string IniText(string folder, string installationId, int webPort) =>
+            File.ReadAllText(Path.Combine(RepositoryRoot, "006_ALLALIXICDMACOS", "src", "ICD.ini"))
+            .Replace("/tmp/ICD", folder)
             .Replace(":7080", ":" + Settings.HttpPort)
             .Replace(":7443", ":" + Settings.NetworkPort)
             .Replace(":7444", ":" + Settings.CCDWSPort)
-            .Replace("InstallationID=", "InstallationID=" + InstallationId)
+            .Replace("Port=5443", "Port=" + webPort)
+            .Replace("InstallationID=", "InstallationID=" + installationId)
             .Replace("CCDWSTimeout=120000", "CCDWSTimeout=3000");
+
+        public string Ini(string key) =>
+            new Regex("^" + key + "=(.*)$", RegexOptions.Multiline).Match(File.ReadAllText(IniPath)).Groups[1].Value.Trim();
 
         /// <summary>
         /// A carrier list: 610620 on the given carrier network, 610099 on the CCDWS network CCD1 and
