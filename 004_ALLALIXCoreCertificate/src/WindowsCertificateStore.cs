@@ -31,7 +31,7 @@ namespace ALLALIX.Core.Certificate
             var last = Interlocked.Read(ref _lastReloadUtcTicks);
             // Skips the reload while the last one is younger than the TTL. A zero timestamp means
             // no reload has happened yet or one was forced, so the check is bypassed. With a
-            // 5-minute TTL, a call 3 minutes after the last reload returns at once.
+            // 5-second TTL, a call 3 seconds after the last reload returns at once.
             if (last != 0 && (nowTicks - last) < _certificateReloadTtl.Ticks)
             {
                 return;

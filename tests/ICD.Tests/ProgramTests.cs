@@ -101,7 +101,8 @@ namespace ICD.Tests
             File.WriteAllText(Claim("claim.103"), "QA0401      000777 not a transaction");
             try
             {
-                Assert.True(IcdEnvironment.Eventually(() => File.Exists(Claim("response.101")) && File.Exists(Claim("response.103")), 30000));
+                bool Answered(string name) => File.Exists(Claim(name)) && File.ReadAllText(Claim(name)).Length > 0;
+                Assert.True(IcdEnvironment.Eventually(() => Answered("response.101") && Answered("response.103"), 30000));
                 var answer = File.ReadAllText(Claim("response.101"), FileActions.Encoding850).Split(',');
                 Assert.Equal(new[] { "101", "0", "101" }, answer.Take(3));
                 Assert.IsType<CDAnetMessage.Version4.ClaimAck>(CDAnetMessage.CDAnetMessage.GetCDAnetMessageFromPayload(string.Join(",", answer.Skip(3))));

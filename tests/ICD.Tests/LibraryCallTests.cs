@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using ALLALIX.Core.Certificate;
+using ALLALIX.Core.ICD;
+using ALLALIX.Core.ICD.Diagnostic;
+using Xunit;
+using ZENLELIX.Common;
+
+namespace ICD.Tests
+{
+    /// <summary>
+    /// The libraries' calls that the program does not make.
+    /// </summary>
+    public class LibraryCallTests
+    {
+        [Fact]
+        public void TheWindowsCertificateStoreRunsOnDotNetsOwnStore()
+        {
+            var ca = TestCertificates.CreateCa("CanDentAssocCA");
+            var certificate = TestCertificates.CreateProvider(ca, "777777", "0007", DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+            // The user's stores, which Windows always has, are made here by a first certificate.
+            using (var my = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                my.Open(OpenFlags.ReadWrite);
+                my.Add(new X509Certificate2(ca.RawData));
+                my.Remove(ca);
+            }
+            var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            root.Open(OpenFlags.ReadWrite);
+            root.Add(new X509Certificate2(ca.RawData));
+            var store = new WindowsCertificateStore("My", StoreLocation.CurrentUser, ZENLELIXLoggerManager.Logger, 0);
+            try
+            {
+                store.AddCertificate(certificate);
+
+                var found = store.GetLatestProviderCertificate("777777", "0007", new List<string> { "CanDentAssocCA" });
+                Assert.Equal(certificate.Thumbprint, found?.Thumbprint);
+                Assert.True(found.HasPrivateKey);
+            }
+            finally
+            {
+                store.DeleteCertificate(certificate);
+                root.Remove(ca);
+                root.Dispose();
+            }
+            Assert.Null(store.GetLatestProviderCertificate("777777", "0007", new List<string> { "CanDentAssocCA" }));
+        }
+
+        [Fact]
+        public void ClaimDetailReadsTheEnvelopeTheIcdSends()
+        {
+            var icd = IcdEnvironment.Current;
+            var transaction = new TransactionDetail(Claims.V4, icd.InstallationId, null);
+            var envelope = new EbXmlHelper(icd.InstallationId, null).WrapRequestInSoap(transaction, "https://127.0.0.1/INS");
+
+            var detail = ClaimDetail.GetClaimDetail(envelope);
+
+            Assert.Equal(transaction.MessageId.ToString(), detail.MessageId);
+            Assert.Equal("CDANET04", detail.CdanetFormat);
+            Assert.Equal(Claims.V4, detail.Payload);
+            Assert.Equal("610620", detail.CarrierBin);
+            Assert.Equal(IcdEnvironment.Provider, detail.ProviderId);
+            Assert.Equal(IcdEnvironment.Office, detail.OfficeId);
+            Assert.Equal("000101", detail.OfficeSequenceNumber);
+        }
+
+        [Fact]
+        public void PermissionValidationAndIniConfigurationSetupWorkAsWritten()
+        {
+            var folder = TestCertificates.NewFolder();
+            Assert.True(new ValidateNonWindowsPermission().IsAccessAvailable(folder));
+            File.SetUnixFileMode(folder, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            Assert.False(new ValidateNonWindowsPermission().IsAccessAvailable(folder));
+
+            var icd = IcdEnvironment.Current;
+            var setup = new INIConfigurationSetup("ICD", new List<string> { "InputFileName", "Missing" });
+            Assert.Equal(new List<string> { "claim", "" }, setup.ConfigurationValues);
+        }
+    }
+}
