@@ -18,7 +18,8 @@ namespace ICD.Tests
         [Fact]
         public void TheWindowsCertificateStoreRunsOnDotNetsOwnStore()
         {
-            var ca = TestCertificates.CreateCa("CanDentAssocCA");
+            // An issuer of its own, so that no TLS chain of the other tests can end at it.
+            var ca = TestCertificates.CreateCa("WindowsStoreTestCA");
             var certificate = TestCertificates.CreateProvider(ca, "777777", "0007", DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
             // The user's stores, which Windows always has, are made here by a first certificate.
             using (var my = new X509Store(StoreName.My, StoreLocation.CurrentUser))
@@ -35,7 +36,7 @@ namespace ICD.Tests
             {
                 store.AddCertificate(certificate);
 
-                var found = store.GetLatestProviderCertificate("777777", "0007", new List<string> { "CanDentAssocCA" });
+                var found = store.GetLatestProviderCertificate("777777", "0007", new List<string> { "WindowsStoreTestCA" });
                 Assert.Equal(certificate.Thumbprint, found?.Thumbprint);
                 Assert.True(found.HasPrivateKey);
             }
@@ -45,7 +46,7 @@ namespace ICD.Tests
                 root.Remove(ca);
                 root.Dispose();
             }
-            Assert.Null(store.GetLatestProviderCertificate("777777", "0007", new List<string> { "CanDentAssocCA" }));
+            Assert.Null(store.GetLatestProviderCertificate("777777", "0007", new List<string> { "WindowsStoreTestCA" }));
         }
 
         [Fact]
