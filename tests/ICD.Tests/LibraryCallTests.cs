@@ -30,23 +30,24 @@ namespace ICD.Tests
             }
             var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             root.Open(OpenFlags.ReadWrite);
-            root.Add(new X509Certificate2(ca.RawData));
-            var store = new WindowsCertificateStore("My", StoreLocation.CurrentUser, ZENLELIXLoggerManager.Logger, 0);
             try
             {
+                root.Add(new X509Certificate2(ca.RawData));
+                var store = new WindowsCertificateStore("My", StoreLocation.CurrentUser, ZENLELIXLoggerManager.Logger, 0);
                 store.AddCertificate(certificate);
 
                 var found = store.GetLatestProviderCertificate("777777", "0007", new List<string> { "WindowsStoreTestCA" });
                 Assert.Equal(certificate.Thumbprint, found?.Thumbprint);
                 Assert.True(found.HasPrivateKey);
+
+                store.DeleteCertificate(certificate);
+                Assert.Null(store.GetLatestProviderCertificate("777777", "0007", new List<string> { "WindowsStoreTestCA" }));
             }
             finally
             {
-                store.DeleteCertificate(certificate);
                 root.Remove(ca);
                 root.Dispose();
             }
-            Assert.Null(store.GetLatestProviderCertificate("777777", "0007", new List<string> { "WindowsStoreTestCA" }));
         }
 
         [Fact]
