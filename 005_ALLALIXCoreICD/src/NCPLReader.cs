@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -113,9 +112,7 @@ namespace ALLALIX.Core.ICD
         {
             var content = File.ReadAllText(NCPLFilePath);
             NCPLFileDetail = JsonConvert.DeserializeObject<NCPLFileDetail>(content) ?? new NCPLFileDetail();
-            var compact = JObject.Parse(content).ToString(Formatting.None);
-            using (var sha256 = SHA256.Create())
-                JsonHash = ExtensionMethods.ByteArrayToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(compact)));
+            JsonHash = JObject.Parse(content).ToString(Formatting.None).CalculateSHA256Hash();
             ZENLELIXLoggerManager.Logger.Info($"NCPL read. Carriers: {NCPLFileDetail.carriers?.Length ?? 0}, Current Hash: {JsonHash}");
         }
 

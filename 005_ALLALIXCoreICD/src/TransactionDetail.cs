@@ -1,9 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using ALLALIX.Core.ICD.ITS;
 using Newtonsoft.Json;
 using QuariVio.Common;
@@ -149,8 +147,7 @@ namespace ALLALIX.Core.ICD
         {
             if (string.IsNullOrWhiteSpace(value))
                 return null;
-            using (var sha256 = SHA256.Create())
-                return ExtensionMethods.ByteArrayToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(value + InstallationId)));
+            return (value + InstallationId).CalculateSHA256Hash();
         }
     }
 }
