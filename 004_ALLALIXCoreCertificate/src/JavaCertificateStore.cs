@@ -27,8 +27,9 @@ namespace ALLALIX.Core.Certificate
         private readonly string _workingDirectory;
 
         /// <summary>
-        /// Cached keystore entry. RawSubject is the full keytool -list line for the alias, and a
-        /// reload compares it to decide whether the certificate must be fetched again.
+        /// Cached keystore entry. RawSubject is the full keytool -list line for the alias with its
+        /// fingerprint line, and a reload compares it to decide whether the certificate must be
+        /// fetched again.
         /// </summary>
         private sealed class AliasEntry
         {
@@ -63,8 +64,8 @@ namespace ALLALIX.Core.Certificate
         };
 
         /// <summary>
-        /// One line of keytool -list output: the alias, the entry kind, and the whole line, which
-        /// serves as the change marker.
+        /// One entry of keytool -list output: the alias, the entry kind, and the whole line with the
+        /// fingerprint line after it, which serves as the change marker.
         /// </summary>
         internal class CertDetail
         {
@@ -188,7 +189,7 @@ namespace ALLALIX.Core.Certificate
                 {
                     var ad = aliases[i];
 
-                    // Reusing the entry when the -list line is unchanged avoids a keytool export
+                    // Reusing the entry when the -list lines are unchanged avoids a keytool export
                     // per alias. The ordinal comparison makes any textual change cause a fetch.
                     if (oldMap.TryGetValue(ad.Alias, out var oldEntry) &&
                         string.Equals(oldEntry.RawSubject, ad.RawSubject, StringComparison.Ordinal))
@@ -651,7 +652,7 @@ namespace ALLALIX.Core.Certificate
         }
 
         /// <summary>
-        /// Runs a process and captures its output. The exit code is returned but no caller here
+        /// Runs a process and captures its output. The exit code is returned; only the listing
         /// checks it. It throws TimeoutException if the process runs past timeoutMs.
         /// </summary>
         private static int RunProcess(string fileName, string args, string workingDir, int timeoutMs, out string stdout, out string stderr)
@@ -773,27 +774,31 @@ namespace ALLALIX.Core.Certificate
         /// <summary>
         /// Parses plain keytool -list output. Only lines holding the entry-type marker count. The
         /// alias is the text before the first ", ", so an alias that itself contains ", " would be
-        /// cut short.
+        /// cut short. A listing that keytool fails throws, rather than reading as an empty store.
         /// </summary>
         private List<CertDetail> GetCertDetailsFromJks(string keyStorePath, string password)
         {
             var aliases = new List<CertDetail>();
-            RunProcess("keytool", $"-list -keystore \"{EscapeArg(keyStorePath)}\" -storepass \"{EscapeArg(password)}\"",
-                       AppContext.BaseDirectory, 15000, out var stdout, out var stderr);
+            if (RunProcess("keytool", $"-list -keystore \"{EscapeArg(keyStorePath)}\" -storepass \"{EscapeArg(password)}\"",
+                       AppContext.BaseDirectory, 15000, out var stdout, out var stderr) != 0)
+                throw new Exception($"keytool -list failed. KEYTOOL OUTPUT: {stdout}, KEYTOOL ERROR: {stderr}");
 
             var lines = stdout.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < lines.Length; i++)
             {
                 string line = lines[i];
+                // The fingerprint on the next line is part of the change marker, so a certificate
+                // replaced on the day it was listed is seen as changed.
+                string rawSubject = i + 1 < lines.Length ? line + " " + lines[i + 1] : line;
                 if (line.Contains("PrivateKeyEntry"))
                 {
                     string alias = line.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries)[0];
-                    aliases.Add(new CertDetail(alias, CertType.PrivateKeyEntry, line));
+                    aliases.Add(new CertDetail(alias, CertType.PrivateKeyEntry, rawSubject));
                 }
                 else if (line.Contains("trustedCertEntry"))
                 {
                     string alias = line.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries)[0];
-                    aliases.Add(new CertDetail(alias, CertType.TrustedCertEntry, line));
+                    aliases.Add(new CertDetail(alias, CertType.TrustedCertEntry, rawSubject));
                 }
             }
             return aliases;

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using ALLALIX.Core.Certificate;
 using Xunit;
 using ZENLELIX.Common.Logging;
@@ -49,6 +51,31 @@ namespace ICD.Tests
             Assert.Contains(store.Certificates, c => c.Thumbprint == future.Thumbprint);
             Assert.Null(store.GetLatestProviderCertificate("654321", "0002", new List<string> { "CanDentAssocCA" }));
             Assert.Single(store.ProviderCertificates);
+        }
+
+        [Fact]
+        public void ASignedReplyReplacesTheKeyPairListedTheSameDayAndAFailedListingKeepsTheCertificates()
+        {
+            var folder = TestCertificates.NewFolder();
+            var keystore = Path.Combine(folder, "icd.jks");
+            var store = new JavaCertificateStore(keystore, Password, new Logger("ICD", folder), 0);
+            var ca = TestCertificates.CreateCa("CanDentAssocCA");
+            store.ImportSignedKey("cdaca", new X509Certificate2(ca.RawData));
+            store.GenerateKeyPair("renewed");
+            store.ReloadAllCertificates();
+            var request = CertificateRequest.LoadSigningRequest(Convert.FromBase64String(store.GenerateKeySigningRequest("renewed")), HashAlgorithmName.SHA256, signerSignaturePadding: RSASignaturePadding.Pkcs1);
+            var signed = request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30), new byte[] { 1, 2, 3, 4 });
+
+            store.ImportSignedKey("renewed", signed);
+
+            Assert.Contains(store.Certificates, c => c.Thumbprint == signed.Thumbprint);
+
+            // A keystore that keytool cannot read, as while another process writes it.
+            var content = File.ReadAllBytes(keystore);
+            File.WriteAllText(keystore, "being written");
+            Assert.ThrowsAny<Exception>(() => store.ReloadAllCertificates());
+            File.WriteAllBytes(keystore, content);
+            Assert.Contains(store.Certificates, c => c.Thumbprint == signed.Thumbprint);
         }
 
         [Fact]
