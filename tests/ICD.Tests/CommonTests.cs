@@ -77,6 +77,14 @@ namespace ICD.Tests
             Assert.Equal("second entry", (string)entries[0]["Message"]);
             Assert.Equal("WARN", (string)entries[0]["Level"]);
             Assert.Equal("first entry", (string)entries[1]["Message"]);
+
+            // A logger made again for the same folder, as a reloaded ICD.ini does, writes the file
+            // and the first one's file is closed.
+            var log = Path.Combine(folder, "ICD_Log.log");
+            new Logger("ICD", folder).Info("entry of the second logger");
+            using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                Assert.Contains("entry of the second logger", new StreamReader(stream).ReadToEnd());
+            Assert.Single(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget == log);
         }
     }
 }

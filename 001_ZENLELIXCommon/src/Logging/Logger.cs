@@ -17,8 +17,7 @@ namespace ZENLELIX.Common.Logging
         private MemoryAppenderWithEvents MemoryAppender;
 
         /// <summary>
-        /// logEntryLimitForITS is stored, but the memory buffer is built with a fixed limit of 10
-        /// entries.
+        /// logEntryLimitForITS is how many entries the memory buffer keeps for ITS error reports.
         /// </summary>
         public Logger(string loggerName, string logFolder, int logRetentionDays = 7, bool enableDebug = false, int logEntryLimitForITS = 10)
         {
@@ -40,9 +39,9 @@ namespace ZENLELIX.Common.Logging
             var hierarchy = (Hierarchy)LogManager.GetRepository();
 
             // Removing by name first stops a second construction from adding duplicate appenders
-            // that would write each line twice.
-            hierarchy.Root.RemoveAppender("RollingFileAppender");
-            hierarchy.Root.RemoveAppender("MemoryAppender");
+            // that would write each line twice; closing them releases the log file.
+            hierarchy.Root.RemoveAppender("RollingFileAppender")?.Close();
+            hierarchy.Root.RemoveAppender("MemoryAppender")?.Close();
 
             PatternLayout patternLayout = new PatternLayout
             {
@@ -70,7 +69,7 @@ namespace ZENLELIX.Common.Logging
 
             hierarchy.Root.AddAppender(roller);
 
-            MemoryAppender = new MemoryAppenderWithEvents(10)
+            MemoryAppender = new MemoryAppenderWithEvents(LogEntryLimitForITS)
             {
                 Name = "MemoryAppender",
                 Layout = patternLayout

@@ -7,8 +7,8 @@ using System.Linq;
 namespace ZENLELIX.Common.Logging
 {
     /// <summary>
-    /// Keeps the newest Limit events as lightweight objects alongside the base buffer so they can
-    /// be returned as JSON.
+    /// Keeps the newest Limit events as lightweight objects, in place of the base buffer, which
+    /// would keep every event, so they can be returned as JSON.
     /// </summary>
     class MemoryAppenderWithEvents : MemoryAppender
     {
