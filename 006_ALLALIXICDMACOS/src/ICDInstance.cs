@@ -60,7 +60,8 @@ namespace ALLALIX.ICD.MACOS
 
         public void StartICD(string[] args)
         {
-            CertificateManager.Start(true);
+            // Null when the constructor failed; that failure is logged there.
+            CertificateManager?.Start(true);
 
             try
             {
@@ -104,8 +105,8 @@ namespace ALLALIX.ICD.MACOS
                 IcdFileWatcher.Changed += new FileSystemEventHandler(INIWatcherEventHandler);
             }
 
-            InputWatcher.Start();
-            CCDWSNetworkWatcher.Start();
+            InputWatcher?.Start();
+            CCDWSNetworkWatcher?.Start();
         }
 
         private void StartWebHost(string[] args, X509Certificate2 serverCertificate)
@@ -179,7 +180,7 @@ namespace ALLALIX.ICD.MACOS
             }
             if (webHost != null)
             {
-                webHost?.StopAsync(TimeSpan.FromSeconds(10));
+                webHost?.StopAsync(TimeSpan.FromSeconds(10)).Wait();
                 webHost?.Dispose();
                 ZENLELIXLoggerManager.Logger.Info("WebHost Stopped.");
             }

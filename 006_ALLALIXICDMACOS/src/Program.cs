@@ -30,7 +30,7 @@ namespace ALLALIX.ICD.MACOS
                     installationId = ICDConfigurationManager.GetValueFromSection("ICD", "InstallationID");
                     retries++;
                 }
-                if (string.IsNullOrWhiteSpace(installationId))
+                if (string.IsNullOrWhiteSpace(installationId) || installationId == Guid.Empty.ToString())
                 {
                     ZENLELIXLoggerManager.Logger.Error("Installation Id can not be added to the ICD.ini file after " +
                         "5" +
