@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
@@ -95,13 +96,12 @@ namespace ALLALIX.Core.ICD
             if(transaction.TransmissionMethod == TransmissionMethod.ClaimFailuresInclude)
                 return null;
 
-            using (var outputContentBlockingCollection = new BlockingCollection<string>())
+            using (var outputContentBlockingCollection = PendingCCDWSOutputs[expectedOutputFilePath]) // registered before the file was written.
             {                
-                PendingCCDWSOutputs.Add(expectedOutputFilePath, outputContentBlockingCollection); // track which blocking collection holds the expected file.               
                 int milliseconds = int.Parse(ICDConfigurationManager.GetValueFromSection("ICD", "CCDWSTimeout") ?? "120000");
                 if(!outputContentBlockingCollection.TryTake(out var webResponse, milliseconds))
                 {
-                    PendingCCDWSOutputs.Remove(expectedOutputFilePath);
+                    PendingCCDWSOutputs.TryRemove(expectedOutputFilePath, out _);
                     ZENLELIXLoggerManager.Logger.Error($"{transaction.ConversationId} - CCDWS timed out without a response. Returning Status Code: 3011");
                     return new WebStatus()
                     {
@@ -110,12 +110,12 @@ namespace ALLALIX.Core.ICD
                     };
                 }
 
-                PendingCCDWSOutputs.Remove(expectedOutputFilePath);
+                PendingCCDWSOutputs.TryRemove(expectedOutputFilePath, out _);
                 return ParseCCDWSResponse(webResponse, false);
             }
         }
 
-        public static Dictionary<string, BlockingCollection<string>> PendingCCDWSOutputs = new Dictionary<string, BlockingCollection<string>>();
+        public static ConcurrentDictionary<string, BlockingCollection<string>> PendingCCDWSOutputs = new ConcurrentDictionary<string, BlockingCollection<string>>();
 
         private HttpClient GetHttpClient()
         {
@@ -142,7 +142,13 @@ namespace ALLALIX.Core.ICD
             X509Chain chain, System.Net.Security.SslPolicyErrors sslErrors)
         {
             var cert = ICDConfigurationManager.GetValueFromSection("ICD", "CCDWSAPICertificate");
-            return String.Equals(cert, certificate.GetNameInfo(X509NameType.SimpleName, false), StringComparison.InvariantCultureIgnoreCase);
+            if (!String.Equals(cert, certificate.GetNameInfo(X509NameType.SimpleName, false), StringComparison.InvariantCultureIgnoreCase))
+                return false;
+            // The configured name stands in for the host name; any other policy error needs a chain
+            // that ends at the keystore's root, as for the carrier networks.
+            if ((sslErrors & ~System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) == System.Net.Security.SslPolicyErrors.None)
+                return true;
+            return RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ClaimSender.ValidateServerCertOnWindows(certificate, chain) : ClaimSender.ValidateServerCertOnNonWindows(certificate, chain);
         }
 
         private WebStatus SendToCCDWSNetworkFolder(TransactionDetail transaction, out string expectedOutputFilePath)
@@ -165,14 +171,17 @@ namespace ALLALIX.Core.ICD
             }
 
             var destinationFilePath = FileActions.GetCombinedPath(networkFolderPath, $"{inputFileName}.{fileExtension}");
+            string outputFileName = ICDConfigurationManager.GetValueFromSection("ICD", "OutputFileName"); 
+            expectedOutputFilePath = FileActions.GetCombinedPath(networkFolderPath, $"{outputFileName}.{fileExtension}");
+            // The wait is registered before the file is written, so an answer that comes at once is not missed.
+            if(transaction.TransmissionMethod != TransmissionMethod.ClaimFailuresInclude)
+                PendingCCDWSOutputs[expectedOutputFilePath] = new BlockingCollection<string>();
             var writeSuccessful = FileActions.WriteToFile(transaction.ModifiedPayload, destinationFilePath, FileActions.Encoding850);
             if(writeSuccessful)
-            {
-                string outputFileName = ICDConfigurationManager.GetValueFromSection("ICD", "OutputFileName"); 
-                expectedOutputFilePath = FileActions.GetCombinedPath(networkFolderPath, $"{outputFileName}.{fileExtension}");
                 return null;
-            }
 
+            if(PendingCCDWSOutputs.TryRemove(expectedOutputFilePath, out var pendingOutput))
+                pendingOutput.Dispose();
             ZENLELIXLoggerManager.Logger.Error($"File failed to be written at network folder: {networkFolderPath}. Returning Status Code: 3001");
             webStatus.StatusCode = "3001"; 
             return webStatus;

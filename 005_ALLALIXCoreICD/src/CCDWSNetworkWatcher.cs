@@ -190,9 +190,9 @@ namespace ALLALIX.Core.ICD
             FileActions.RenameFile(outputFileInfo.FullName, processingFilePath);
 
             //check if the file requested to be sent sychronously.
-            if(CCDWSHelper.PendingCCDWSOutputs.ContainsKey(outputFileInfo.FullName))
+            if(CCDWSHelper.PendingCCDWSOutputs.TryGetValue(outputFileInfo.FullName, out var pendingOutput))
             {
-                CCDWSHelper.PendingCCDWSOutputs[outputFileInfo.FullName].Add(outputFileContent);
+                pendingOutput.Add(outputFileContent);
                 ZENLELIXLoggerManager.Logger.Debug($"Output content added to the PendingCCDWSOutputs Blocking collection list. File Name: {outputFileInfo.FullName}, Content: {outputFileContent}");
             }
             else
@@ -221,8 +221,16 @@ namespace ALLALIX.Core.ICD
         private void OutputFileErrorHandler(object source, ErrorEventArgs args)
         {
             ZENLELIXLoggerManager.Logger.Error($"An error event has been raised by output file watcher. Exception Message: {args.GetException().Message}", args.GetException());
-            //restart watcher
-            Restart();
+            //restart watcher; an exception here would end the process.
+            try
+            {
+                Restart();
+            }
+            catch (Exception e)
+            {
+                ZENLELIXLoggerManager.Logger.Error($"Unable to restart network file watchers. Message: {e.Message}", e);
+                ClaimProcessor.ITSHelper.SendException(StoreException.GenerateStoreException($"Unable to restart network file watchers. Message: {e.Message}", "3000", e));
+            }
         }
     }
 }

@@ -155,7 +155,8 @@ namespace ALLALIX.Core.ICD
                     RestrictionDetailsTimer.Elapsed += OnTimedEvent;
                     RestrictionDetailsTimer.Start();
                 }
-                else if (Math.Abs(RestrictionDetailsTimer.Interval - (5 * 60 * 1000)) < 0.01)
+                // Rebuilt when leaving the 5-minute retries, or to start them after a failed refresh.
+                else if (Math.Abs(RestrictionDetailsTimer.Interval - (5 * 60 * 1000)) < 0.01 || !(isRestrictedListUpdated && isITSMappingsUpdated))
                 {
                     RestrictionDetailsTimer.Stop();
                     RestrictionDetailsTimer.Dispose();

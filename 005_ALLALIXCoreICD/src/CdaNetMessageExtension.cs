@@ -57,7 +57,7 @@ namespace ALLALIX.Core.ICD
                 return true;
 
             if(string.IsNullOrWhiteSpace(fieldValueFromClaim.ToString()))
-                return false;
+                return true;
 
             // some existing fields have multiple values but specified as one of or an array of.
             if(fieldValueFromClaim.GetType().Name == "List`1")

@@ -57,14 +57,19 @@ namespace ALLALIX.Core.ICD
             {
                 try
                 {
-                    var registrykey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ICD");
-                    var registryInstallationIdAsString = registrykey?.GetValue("InstallationId")?.ToString();
-                    var installationIdAsString = string.IsNullOrWhiteSpace(registryInstallationIdAsString) ? ICDConfigurationManager.GetValueFromSection("ICD", "InstallationID") : registryInstallationIdAsString;
-                    installationId = Guid.Parse(installationIdAsString);
+                    using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
+                    using (var registrykey = baseKey.OpenSubKey(@"SOFTWARE\ICD"))
+                    {
+                        var registryInstallationIdAsString = registrykey?.GetValue("InstallationId")?.ToString();
+                        var installationIdAsString = string.IsNullOrWhiteSpace(registryInstallationIdAsString) ? ICDConfigurationManager.GetValueFromSection("ICD", "InstallationID") : registryInstallationIdAsString;
+                        installationId = Guid.Parse(installationIdAsString);
+                    }
                 }
                 catch (Exception e)
                 {
+                    // As on the other platforms, no manager is built without a valid id.
                     ZENLELIXLoggerManager.Logger.Error($"Error while retrieving InstallationId. Message: {e.Message}", e);
+                    throw;
                 }
             }
             else

@@ -88,9 +88,13 @@ namespace ALLALIX.Core.ICD
         {
             Cache.DisposeRestrictionList();
             // Stops the shared static timer, so disposing any one instance halts queued retries
-            // for all instances.
-            ITSQueueTimer?.Stop();
-            ITSQueueTimer?.Dispose();
+            // for all instances; the next instance built creates it again.
+            lock (ITSQueueTimerLock)
+            {
+                ITSQueueTimer?.Stop();
+                ITSQueueTimer?.Dispose();
+                ITSQueueTimer = null;
+            }
         }
 
         public async Task<WebStatus> ProcessInput(TransactionDetail transaction)

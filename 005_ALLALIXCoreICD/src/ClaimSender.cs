@@ -96,9 +96,10 @@ namespace ALLALIX.Core.ICD
 
                 if (taskCancelledException != null)
                 {
-                    // No caller token is passed to PostAsync, so an uncancelled token means
-                    // HttpClient's own Timeout expired, mapped to 1042 like an HTTP timeout.
-                    if (!taskCancelledException.CancellationToken.IsCancellationRequested)
+                    // No caller token is passed to PostAsync, so a TimeoutException inside or an
+                    // uncancelled token means HttpClient's own Timeout expired, mapped to 1042 like
+                    // an HTTP timeout.
+                    if (taskCancelledException.InnerException is TimeoutException || !taskCancelledException.CancellationToken.IsCancellationRequested)
                     {
                         ZENLELIXLoggerManager.Logger.Error($"{transaction.ConversationId} - Request timed out when sending payload to network: {networkEndPoint}. Message: {taskCancelledException.Message}", e);
                         response.StatusCode = "1042";
@@ -174,7 +175,7 @@ namespace ALLALIX.Core.ICD
             return ValidateServerCertOnWindows(certificate, chain);
         }
 
-        private static bool ValidateServerCertOnWindows(X509Certificate2 certificate, X509Chain chain)
+        internal static bool ValidateServerCertOnWindows(X509Certificate2 certificate, X509Chain chain)
         {
             // Verify passes only when the OS already trusts the chain; the fallback below accepts
             // a root known only to the configured store.
@@ -236,7 +237,7 @@ namespace ALLALIX.Core.ICD
         /// Trusts a chain only when its self-signed root is in the keystore and the rebuilt chain
         /// ends at that same root.
         /// </summary>
-        private static bool ValidateServerCertOnNonWindows(X509Certificate2 certificate, X509Chain chain)
+        internal static bool ValidateServerCertOnNonWindows(X509Certificate2 certificate, X509Chain chain)
         {
             X509Certificate2 rootCert = null;
             foreach (X509ChainElement cert in chain.ChainElements)

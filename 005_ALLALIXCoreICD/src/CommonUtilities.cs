@@ -128,8 +128,7 @@ namespace ALLALIX.Core.ICD
             {
                 try
                 {
-                    // Overwrite is always true; the overwrite argument is not used.
-                    File.Copy(sourceFileName, destFileName, true);
+                    File.Copy(sourceFileName, destFileName, overwrite);
                     success = true;
                     ZENLELIXLoggerManager.Logger.Debug($"Attempt: {attempt} - Source File: {sourceFileName} copied successfully to Destination File: {destFileName}");
                 }

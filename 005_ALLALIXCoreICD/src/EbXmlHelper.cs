@@ -118,17 +118,17 @@ namespace ALLALIX.Core.ICD
         }
 
         /// <summary>
-        /// "&amp;lt;" is decoded before "&amp;amp;", so a payload holding the literal text
-        /// "&amp;amp;lt;" comes back as "&lt;" rather than "&amp;lt;".
+        /// "&amp;amp;" is decoded last, so a payload holding the literal text "&amp;lt;" comes
+        /// back as it was sent.
         /// </summary>
         private string Decode(string content)
         {
             return content
                 .Replace("&lt;", "<")
-                .Replace("&amp;", "&")
                 .Replace("&gt;", ">")
                 .Replace("&quot;", "\"")
-                .Replace("&apos;", "'");
+                .Replace("&apos;", "'")
+                .Replace("&amp;", "&");
         }
 
         private string TrimEndLines(string value)

@@ -165,14 +165,12 @@ namespace ALLALIX.Core.ICD
                                     else
                                     {
                                         ZENLELIXLoggerManager.Logger.Info($"New ErrorCodeDetails Hash: {newErrorCodeDetailsHash.ToUpper()} Received, Replacing ErrorCodeDetails file now.");
-                                        ReplaceErrorCodeDetails(newErrorCodeDetails);
-                                        isNewErrorCodeDetailsReceived = true;
+                                        isNewErrorCodeDetailsReceived = ReplaceErrorCodeDetails(newErrorCodeDetails);
                                     }
                                 }
                                 else
                                 {
-                                    ReplaceErrorCodeDetails(newErrorCodeDetails);
-                                    isNewErrorCodeDetailsReceived = true;
+                                    isNewErrorCodeDetailsReceived = ReplaceErrorCodeDetails(newErrorCodeDetails);
                                 }
                             }
                             else
@@ -209,9 +207,9 @@ namespace ALLALIX.Core.ICD
 
         /// <summary>
         /// Writes the downloaded "data" token as formatted JSON, then re-parses the file, which
-        /// also refreshes JsonHash. Failures are logged and not thrown.
+        /// also refreshes JsonHash. Failures are logged and not thrown, and return false.
         /// </summary>
-        private void ReplaceErrorCodeDetails(JToken errorCodeDetailsFormatted)
+        private bool ReplaceErrorCodeDetails(JToken errorCodeDetailsFormatted)
         {
             try
             {
@@ -222,17 +220,23 @@ namespace ALLALIX.Core.ICD
                 else
                 {
                     ZENLELIXLoggerManager.Logger.Info("Replacing existing ErrorCodeDetails formatted json file content.");
-                    FileActions.WriteToFile($"{errorCodeDetailsFormatted}", ErrorCodeDetailsFilePath, Encoding.UTF8);
+                    if (!FileActions.WriteToFile($"{errorCodeDetailsFormatted}", ErrorCodeDetailsFilePath, Encoding.UTF8))
+                    {
+                        ZENLELIXLoggerManager.Logger.Error("ErrorCodeDetails formatted json file content could not be replaced.");
+                        return false;
+                    }
                     ZENLELIXLoggerManager.Logger.Info("ErrorCodeDetails formatted json file content replaced successfully.");
                     ZENLELIXLoggerManager.Logger.Info("Reloading ErrorCodeDetails.");
                     ReloadErrorCodeDetails();
                     ZENLELIXLoggerManager.Logger.Info("ErrorCodeDetails reloaded successfully.");
+                    return true;
                 }
             }
             catch (Exception ex)
             {
                 ZENLELIXLoggerManager.Logger.Error($"Exception occurred replacing ErrorCodeDetails Json file content. Message: {ex.Message}", ex);
             }
+            return false;
         }
     }
 

@@ -76,9 +76,16 @@ namespace ALLALIX.Core.ICD
                 ipAddress = "127.0.0.1";
             }
 
-            // Built by hand and missing the closing brace. Values are not escaped, so a quote in
-            // the OS description breaks the JSON.
-            var content = new StringContent("{\"office_id\":\"" + officeId + "\",\"vendor_software_id\":\"" + vendorSoftwareId + "\", \"operating_system\":\"" + RuntimeInformation.OSDescription + "\",\"icd_version\":\"" + Assembly.GetEntryAssembly().GetName().Version + "\",\"internal_ip_address\":\"" + ipAddress + "\",\"installation_id\":\"" + InstallationId + "\",\"n-cpl_hash\":\"" + hash + "\"", Encoding.UTF8, "application/json");
+            var content = new StringContent(JsonConvert.SerializeObject(new JObject
+            {
+                ["office_id"] = officeId,
+                ["vendor_software_id"] = vendorSoftwareId,
+                ["operating_system"] = RuntimeInformation.OSDescription,
+                ["icd_version"] = Assembly.GetEntryAssembly().GetName().Version.ToString(),
+                ["internal_ip_address"] = ipAddress,
+                ["installation_id"] = InstallationId,
+                ["n-cpl_hash"] = hash
+            }), Encoding.UTF8, "application/json");
 
             var ncplBaseUrl = ICDConfigurationManager.GetValueFromSection("ICD", "NCPLBaseUrl");
             ncplBaseUrl = ncplBaseUrl.EndsWith("/") ? ncplBaseUrl.TrimEnd(new Char[] { '/' }) : ncplBaseUrl;
@@ -97,8 +104,8 @@ namespace ALLALIX.Core.ICD
                         // ITSTimeout must be numeric milliseconds. A bad value is caught and
                         // handled as no connection.
                         client.Timeout = TimeSpan.FromMilliseconds(Double.Parse(ICDConfigurationManager.GetValueFromSection("ICD", "ITSTimeout")));
-                        // This is a GET, so the content built above is never sent.
-                        response = client.GetAsync(ncplBaseUrl).Result;
+                        // Posts the content built above, so the service can compare hashes.
+                        response = client.PostAsync(ncplBaseUrl, content).Result;
                     }
                     catch (Exception)
                     {
@@ -194,7 +201,7 @@ namespace ALLALIX.Core.ICD
 
         /// <summary>
         /// Writes the new list, reloads it, then sets JsonHash to the server's hash. This overrides
-        /// the hash ReadNCPL computed from the file.
+        /// the hash ReadNCPL computed from the file; a list that was not stored keeps the old hash.
         /// </summary>
         public void ReplaceNCPL(HttpStatusCode statusCode, string content, JToken ncplFormatted)
         {
@@ -212,16 +219,14 @@ namespace ALLALIX.Core.ICD
                     File.WriteAllText(_ncplFilePath, ncplFormatted.ToString());
                     Log.LogError("Ncpl formatted json file content replaced. ", LogEventIDs.MessageSubmitted, ZENLELIX.Common.EventTimerCategory.General.ToString());
                     ReadNCPL();
+                    // Only a stored list takes the server's hash.
+                    JsonHash = content;
                 }
             }
             catch (Exception e)
             {
                 Log.LogError(e.ToString(), LogEventIDs.MessageUnknownError, ZENLELIX.Common.EventTimerCategory.General.ToString());
             }
-
-            // Runs even when writing the file failed, so the hash can describe a list that was not
-            // stored.
-            JsonHash = content;
         }
 
 
@@ -274,12 +279,14 @@ namespace ALLALIX.Core.ICD
                                 }
                                 if (item.Key.ToLower().Equals("network"))
                                 {
-                                    var networkId = "";
-                                    var percentageNumber = 0;
                                     try
                                     {
                                         foreach (var properties in (JArray)item.Value)
                                         {
+                                            // Each network starts from the defaults, not from the
+                                            // previous network's values.
+                                            var networkId = "";
+                                            var percentageNumber = 0;
                                             try
                                             {
                                                 foreach (var property in properties)
@@ -307,9 +314,6 @@ namespace ALLALIX.Core.ICD
                                                 NetworkId = networkId,
                                                 Percentage = percentageNumber
                                             };
-                                            // _networkList is an instance field, so networks left
-                                            // over from a carrier without a BIN carry into the
-                                            // next carrier.
                                             _networkList.Add(network);
 
                                         }
@@ -327,7 +331,7 @@ namespace ALLALIX.Core.ICD
                             Log.LogError("Error reading ncpl file. Possible \"bin\" element not found.", LogEventIDs.MessageSubmitted, ZENLELIX.Common.EventTimerCategory.General.ToString());
                         }
                         // A carrier is kept only when it has both a BIN and at least one network.
-                        // Otherwise BIN and networks are not reset.
+                        // Either way BIN and networks are reset for the next carrier.
                         if (!string.IsNullOrWhiteSpace(binString) && _networkList.Count > 0)
                         {
                             var carrier = new Carrier()
@@ -336,9 +340,9 @@ namespace ALLALIX.Core.ICD
                                 Networks = _networkList,
                             };
                             tempCarrierList.Add(carrier);
-                            binString = "";
-                            _networkList = new List<Network>();
                         }
+                        binString = "";
+                        _networkList = new List<Network>();
                     }
 
                     // The list is cleared and refilled in place, so readers on other threads can

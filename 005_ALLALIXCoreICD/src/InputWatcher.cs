@@ -63,12 +63,12 @@ namespace ALLALIX.Core.ICD
 
         public void Start()
         {
-            // Files already in the folder are handled before the watcher exists, because no
-            // Created event will ever be raised for them.
-            ProcessExistingFiles();
+            // Files already in the folder are handled once the watcher listens, because no
+            // Created event will ever be raised for them and one that comes meanwhile is seen.
             ZENLELIXLoggerManager.Logger.Info("Starting Input watcher.");
             InitializeClaimsWatcher();
             ZENLELIXLoggerManager.Logger.Info("Input watcher started.");
+            ProcessExistingFiles();
         }
 
         /// <summary>
@@ -195,8 +195,8 @@ namespace ALLALIX.Core.ICD
         /// </summary>
         private void ProcessExistingFiles()
         {
-            // These counts only reflect exceptions thrown before ProcessInputFile reaches its
-            // first await; failures after that point are not counted.
+            // ProcessInputFile catches and reports its own failures, so a file counts as passed
+            // once it is handed over.
             var successCount = 0;
             var failCount = 0;
 
@@ -230,72 +230,83 @@ namespace ALLALIX.Core.ICD
         /// <param name="inputFileInfo">Provides detailed information about the input file.</param>
         private async void ProcessInputFile(FileInfo inputFileInfo)
         {
-            ZENLELIXLoggerManager.Logger.Info($"File: {inputFileInfo.Name} picked up by input file watcher to be processed.");
-
-            // Input and output files are both read and written with code page 850.
-            var inputFileData = FileActions.ReadFromFile(inputFileInfo.FullName, FileActions.Encoding850);
-
-            ZENLELIXLoggerManager.Logger.Debug($"File: {inputFileInfo.Name} picked up by input file watcher to be processed.{Environment.NewLine}File Content: {inputFileData}");
-
-            // An empty or whitespace-only file is left untouched and produces no output, so it is
-            // neither renamed nor answered.
-            if (inputFileData.IsNullOrWhiteSpace()) return;
-
-            // The in-progress name replaces only the first character with "_": "abc.001" becomes
-            // "_bc.001". That name no longer matches the watcher filter, so its rename event is
-            // ignored.
-            var processingFilePath = FileActions.GetCombinedPath(ClaimsFolder, $"_{inputFileInfo.Name.Remove(0, 1)}");
-
-            //Rename the file right after reading to mark it as being read/in-progress
-            FileActions.RenameFile(inputFileInfo.FullName, processingFilePath);
-
-            TransactionDetail transaction = new TransactionDetail(inputFileData, ClaimProcessor.InstallationId, ClaimProcessor.ITSHelper)
+            // async void: an exception would not reach the callers' try/catch but end the
+            // process, so failures are caught and reported here.
+            try
             {
-                FileExtension = FileActions.GetFileExtension(inputFileInfo),
-                TransmissionMethod = TransmissionMethod.File
-            };
+                ZENLELIXLoggerManager.Logger.Info($"File: {inputFileInfo.Name} picked up by input file watcher to be processed.");
 
-            var result = "";
+                // Input and output files are both read and written with code page 850.
+                var inputFileData = FileActions.ReadFromFile(inputFileInfo.FullName, FileActions.Encoding850);
 
-            // An unparseable payload still gets a result line with status 3002 and an empty
-            // response, so the sender is always answered.
-            if (transaction.CdaMsg is CDAnetMessage.InvalidTransaction)
-            {
-                var StatusCode = "3002";
-                ZENLELIXLoggerManager.Logger.Error("Received transaction payload is invalid, Payload: " + inputFileData);
-                // On this path the office sequence number is written as-is, unlike the success
-                // path, which strips leading zeros.
-                result = transaction.OfficeSequenceNumber + "," + StatusCode + "," + FileActions.GetFileExtension(inputFileInfo) + ",";
-                var errorMessage = ClaimProcessor.GetErrorMessage(StatusCode);
-                ClaimProcessor.ITSHelper.SendException(errorMessage, StatusCode);
-            }
-            else
-            {
-                var webStatus = await ClaimProcessor.ProcessInput(transaction).ConfigureAwait(false);
-                // A null status means there is nothing to report, so no output file is written for
-                // this input.
-                if (webStatus == null) return;
+                ZENLELIXLoggerManager.Logger.Debug($"File: {inputFileInfo.Name} picked up by input file watcher to be processed.{Environment.NewLine}File Content: {inputFileData}");
 
-                // Failures are reported centrally unless the transaction is routed to CCDWS.
-                if (webStatus.StatusCode != "0" && !transaction.CCDWSDestinatedTransaction)
+                // An empty or whitespace-only file is left untouched and produces no output, so it is
+                // neither renamed nor answered.
+                if (inputFileData.IsNullOrWhiteSpace()) return;
+
+                // The in-progress name replaces only the first character with "_": "abc.001" becomes
+                // "_bc.001". That name no longer matches the watcher filter, so its rename event is
+                // ignored.
+                var processingFilePath = FileActions.GetCombinedPath(ClaimsFolder, $"_{inputFileInfo.Name.Remove(0, 1)}");
+
+                //Rename the file right after reading to mark it as being read/in-progress. The listing
+                //and the watcher can both see one file: only the one that renames it sends it.
+                if (!FileActions.RenameFile(inputFileInfo.FullName, processingFilePath)) return;
+
+                TransactionDetail transaction = new TransactionDetail(inputFileData, ClaimProcessor.InstallationId, ClaimProcessor.ITSHelper)
                 {
-                    var errorMessage = ClaimProcessor.GetErrorMessage(webStatus.StatusCode);
-                    ClaimProcessor.ITSHelper.SendException(errorMessage, webStatus.StatusCode);
+                    FileExtension = FileActions.GetFileExtension(inputFileInfo),
+                    TransmissionMethod = TransmissionMethod.File
+                };
+
+                var result = "";
+
+                // An unparseable payload still gets a result line with status 3002 and an empty
+                // response, so the sender is always answered.
+                if (transaction.CdaMsg is CDAnetMessage.InvalidTransaction)
+                {
+                    var StatusCode = "3002";
+                    ZENLELIXLoggerManager.Logger.Error("Received transaction payload is invalid, Payload: " + inputFileData);
+                    // On this path the office sequence number is written as-is, unlike the success
+                    // path, which strips leading zeros.
+                    result = transaction.OfficeSequenceNumber + "," + StatusCode + "," + FileActions.GetFileExtension(inputFileInfo) + ",";
+                    var errorMessage = ClaimProcessor.GetErrorMessage(StatusCode);
+                    ClaimProcessor.ITSHelper.SendException(errorMessage, StatusCode);
+                }
+                else
+                {
+                    var webStatus = await ClaimProcessor.ProcessInput(transaction).ConfigureAwait(false);
+                    // A null status means there is nothing to report, so no output file is written for
+                    // this input.
+                    if (webStatus == null) return;
+
+                    // Failures are reported centrally unless the transaction is routed to CCDWS.
+                    if (webStatus.StatusCode != "0" && !transaction.CCDWSDestinatedTransaction)
+                    {
+                        var errorMessage = ClaimProcessor.GetErrorMessage(webStatus.StatusCode);
+                        ClaimProcessor.ITSHelper.SendException(errorMessage, webStatus.StatusCode);
+                    }
+
+                    // Leading zeros are stripped, but an all-zero number must stay as "0": "000123"
+                    // becomes "123" and "000000" becomes "0".
+                    var senderOsn = transaction.OfficeSequenceNumber == new string('0', 6) ? "0" : transaction.OfficeSequenceNumber.TrimStart('0');
+
+                    // Result line format: osn,status,extension,response; for example
+                    // "123,0,001,<response>".
+                    result = senderOsn + "," + webStatus.StatusCode + "," + FileActions.GetFileExtension(inputFileInfo) + "," + webStatus.PayloadResponse;
                 }
 
-                // Leading zeros are stripped, but an all-zero number must stay as "0": "000123"
-                // becomes "123" and "000000" becomes "0".
-                var senderOsn = transaction.OfficeSequenceNumber == new string('0', 6) ? "0" : transaction.OfficeSequenceNumber.TrimStart('0');
+                // The output file keeps the input's extension, so input.001 is answered in output.001.
+                var outputFilePath = FileActions.GetCombinedPath(ClaimsFolder, OutputFileName + inputFileInfo.Extension);
 
-                // Result line format: osn,status,extension,response; for example
-                // "123,0,001,<response>".
-                result = senderOsn + "," + webStatus.StatusCode + "," + FileActions.GetFileExtension(inputFileInfo) + "," + webStatus.PayloadResponse;
+                FileActions.WriteToFile(result, outputFilePath, FileActions.Encoding850);
             }
-
-            // The output file keeps the input's extension, so input.001 is answered in output.001.
-            var outputFilePath = FileActions.GetCombinedPath(ClaimsFolder, OutputFileName + inputFileInfo.Extension);
-
-            FileActions.WriteToFile(result, outputFilePath, FileActions.Encoding850);
+            catch (Exception ex)
+            {
+                ZENLELIXLoggerManager.Logger.Error($"Exception occurred processing file: {inputFileInfo.Name}. Message: {ex.Message}", ex);
+                ClaimProcessor.ITSHelper.SendException($"Exception occurred in ProcessInputFile method when handling file: {inputFileInfo.Name}", "3000", ex);
+            }
         }
 
         /// <summary>
@@ -319,7 +330,16 @@ namespace ALLALIX.Core.ICD
             // An error such as an internal buffer overflow can drop events, so the watcher is
             // rebuilt instead of continuing.
             ZENLELIXLoggerManager.Logger.Error($"An error event has been raised by input file watcher. Exception Message: {args.GetException().Message}", args.GetException());
-            Restart();
+            // Runs on a thread-pool callback, where an exception would end the process.
+            try
+            {
+                Restart();
+            }
+            catch (Exception ex)
+            {
+                ZENLELIXLoggerManager.Logger.Error($"Unable to restart input file watcher. Message: {ex.Message}", ex);
+                ClaimProcessor.ITSHelper.SendException("Unable to restart input file watcher.", "3000", ex);
+            }
         }
 
         #endregion Private Methods

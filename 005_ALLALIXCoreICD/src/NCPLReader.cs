@@ -84,7 +84,7 @@ namespace ALLALIX.Core.ICD
                             ZENLELIXLoggerManager.Logger.Info("No new NCPL received from NCPL service.");
                             return false;
                         }
-                        if (string.Equals(newHash.Trim(), JsonHash.Trim(), StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(newHash.Trim(), JsonHash?.Trim(), StringComparison.OrdinalIgnoreCase))
                         {
                             ZENLELIXLoggerManager.Logger.Info($"No new NCPL. Received hash from NCPL service: {newHash.ToUpper()}.");
                             return false;

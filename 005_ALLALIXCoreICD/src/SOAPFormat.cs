@@ -9,8 +9,8 @@ namespace ALLALIX.Core.ICD
         #region SOAP
 
         /// <summary>
-        /// Builds the SOAP envelope by string concatenation and parses it, so a payload containing
-        /// markup characters such as &lt; or &amp; will make LoadXml throw rather than be escaped.
+        /// Builds the SOAP envelope by string concatenation and parses it; the payload is escaped,
+        /// so markup characters such as &lt; or &amp; travel as text.
         /// </summary>
         public static XmlDocument buildPayload(string payload, string Format)
         {
@@ -48,7 +48,7 @@ namespace ALLALIX.Core.ICD
             envelope.Append(@"CDANET" + Format.Substring(1));
             envelope.Append(@"</ccd:Format>" + Environment.NewLine);
             envelope.Append(@"<ccd:Value>");
-            envelope.Append(payload);
+            envelope.Append(System.Security.SecurityElement.Escape(payload));
             envelope.Append(@"</ccd:Value>" + Environment.NewLine);
             envelope.Append(@"</ccd:request>" + Environment.NewLine);
             envelope.Append(@"</SOAP-ENV:Body>" + Environment.NewLine);

@@ -28,7 +28,7 @@ namespace ALLALIX.Core.ICD
             {
                 Exception = new ExceptionData
                 {
-                    Timestamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                    Timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                     ErrorCode = errorCode,
                     Exception = exceptionMessage,
                     StackTrace = exception != null ? exception.StackTrace : null,

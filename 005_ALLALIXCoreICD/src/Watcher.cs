@@ -39,13 +39,19 @@ namespace ALLALIX.Core.ICD
         /// _fileExtension in particular is overwritten by each input, output or web request, and
         /// later file names are built from whichever value was set last.
         /// </summary>
-        private static string _inputFilename, _outputFilename, _getIcdDirectory, _ipAddressForMac, _logLevel, _queueFolder, _unprocessedDirectory, _itsState = "idle", _fileExtension = "",
-                            _transactionRefHash = "", _sequenceNumberHash = "";
+        private static string _inputFilename, _outputFilename, _getIcdDirectory, _ipAddressForMac, _logLevel, _queueFolder, _unprocessedDirectory, _itsState = "idle", _fileExtension = "";
         /// <summary>
-        /// A single shared SHA256 instance. Its ComputeHash is only used from callers that run
-        /// under TryInputLock or TryLock.
+        /// Set by CalculateA02G01HashValues and read right afterwards on the same thread, so each
+        /// thread keeps its own.
+        /// </summary>
+        [ThreadStatic]
+        private static string _transactionRefHash, _sequenceNumberHash;
+        /// <summary>
+        /// A single shared SHA256 instance. Its callers run under TryInputLock or TryLock, two
+        /// locks, so ComputeHash takes the instance's own lock.
         /// </summary>
         private static readonly SHA256 _hasher = SHA256.Create();
+        [ThreadStatic]
         private static byte[] _valueToHash;
         public static bool _usingCCDWSApi = false;
         public static bool _webHostRequest = false;
@@ -875,7 +881,8 @@ namespace ALLALIX.Core.ICD
             {
                 ICDLibrary.Log.LogInformation("Calculating hash for A02", LogEventIDs.GeneralMethod, "General");
                 _valueToHash = Encoding.UTF8.GetBytes(sequenceNumber + InstallationId);
-                _sequenceNumberHash = ICDLibrary.ByteArrayToString(_hasher.ComputeHash(_valueToHash));
+                lock (_hasher)
+                    _sequenceNumberHash = ICDLibrary.ByteArrayToString(_hasher.ComputeHash(_valueToHash));
                 ICDLibrary.Log.LogInformation("A02 hash calculated successfully.", LogEventIDs.GeneralMethod, "General");
             }
             catch (Exception e2)
@@ -909,7 +916,8 @@ namespace ALLALIX.Core.ICD
                 else
                 {
                     _valueToHash = Encoding.UTF8.GetBytes(value + InstallationId);
-                    _transactionRefHash = ICDLibrary.ByteArrayToString(_hasher.ComputeHash(_valueToHash));
+                    lock (_hasher)
+                        _transactionRefHash = ICDLibrary.ByteArrayToString(_hasher.ComputeHash(_valueToHash));
                     ICDLibrary.Log.LogInformation("G01 hash calculated successfully.", LogEventIDs.GeneralMethod, "General");
                 }
             }
@@ -936,8 +944,8 @@ namespace ALLALIX.Core.ICD
 
         /// <summary>
         /// Returns true when the response is empty or malformed, so callers proceed only on false.
-        /// On success, responseDetails gets the first four comma fields. Payload is field 3 only,
-        /// so a payload that itself contains commas is cut at its first comma.
+        /// On success, responseDetails gets the first three comma fields and the payload, all that
+        /// follows the third comma, commas included.
         /// </summary>
         public static bool VerifyAgentResponse(string transaction, out OutputTransaction responseDetails, StatusCodes statusCodes)
         {
@@ -977,7 +985,7 @@ namespace ALLALIX.Core.ICD
                     responseDetails.OfficeSequenceNumber = inputSplit[0];
                     responseDetails.Status = inputSplit[1];
                     responseDetails.FileSequenceNumber = inputSplit[2];
-                    responseDetails.Payload = inputSplit[3];
+                    responseDetails.Payload = transaction;
                 }
             }
             catch (Exception e)
@@ -1343,7 +1351,7 @@ namespace ALLALIX.Core.ICD
                 {
                     break;
                 }
-            } while ((DateTime.Now - elapsedTime).Seconds < lockTimeout);
+            } while ((DateTime.Now - elapsedTime).TotalSeconds < lockTimeout);
 
             if (isFileLocked == true)
             {
@@ -1371,7 +1379,7 @@ namespace ALLALIX.Core.ICD
                 ICDLibrary.Log.LogInformation("NCPL load ratio is less than 100%", LogEventIDs.GeneralMethod, "General");
                 return network;
             }
-            int randVal = new Random().Next(1, percentageTotal);
+            int randVal = new Random().Next(1, percentageTotal + 1);
             // Aggregate carries forward the first entry whose cumulative bound covers randVal.
             // This only works because the list is in ascending cumulative order, as GetNetworkName
             // builds it.
@@ -1670,9 +1678,7 @@ namespace ALLALIX.Core.ICD
             //Write output file with error code if input file
             if (fileType.ToLower().Equals("input"))
             {
-                // statusCode has not been set to 3002 yet at this point, so the output file gets
-                // the status the StatusCodes constructor leaves.
-                CreateOutputFile(sequenceNumber, statusCode.Status.ToString(), "");
+                CreateOutputFile(sequenceNumber, "3002", "");
             }
 
             if (statusCode.SetStatusCode("3002"))
@@ -1771,7 +1777,7 @@ namespace ALLALIX.Core.ICD
             {
                 // Keeps the first two characters of the postal code and replaces the rest with a
                 // fixed filler. For example, "K1A0B1" becomes "K1H0H0   ".
-                cdamsg.SetProperty("D09", D09.ToString().Replace(D09.ToString().Substring(2), "H0H0   "));
+                cdamsg.SetProperty("D09", D09.ToString().Substring(0, Math.Min(2, D09.ToString().Length)) + "H0H0   ");
             }
             cdamsg.SetProperty("D10", "E");
             cdamsg.SetProperty("D11", 0);
@@ -1790,7 +1796,7 @@ namespace ALLALIX.Core.ICD
             var E15 = cdamsg.GetFirstFieldValue("E15");
             if (E15 != null && !string.IsNullOrWhiteSpace(E15.ToString()))
             {
-                cdamsg.SetProperty("E15", E15.ToString().Replace(E15.ToString().Substring(2), "H0H0   "));
+                cdamsg.SetProperty("E15", E15.ToString().Substring(0, Math.Min(2, E15.ToString().Length)) + "H0H0   ");
             }
             cdamsg.SetProperty("E16", new string('E', 1));
             cdamsg.SetProperty("E17", 0);
@@ -1931,7 +1937,7 @@ namespace ALLALIX.Core.ICD
             var D09 = cdamsg.GetFirstFieldValue("D09");
             if (D09 != null && !string.IsNullOrWhiteSpace(D09.ToString()))
             {
-                cdamsg.SetProperty("D09", D09.ToString().Replace(D09.ToString().Substring(2), "H0H0   "));
+                cdamsg.SetProperty("D09", D09.ToString().Substring(0, Math.Min(2, D09.ToString().Length)) + "H0H0   ");
             }
             cdamsg.SetProperty("D10", new string('E', 1));
             cdamsg.SetProperty("E02", new string('X', 8));
@@ -1977,8 +1983,8 @@ namespace ALLALIX.Core.ICD
         }
 
         /// <summary>
-        /// Writes the reply line for the practice software. OpenWrite does not truncate, so a
-        /// shorter line leaves the tail of any longer file that was already there.
+        /// Writes the reply line for the practice software, replacing any file that was already
+        /// there.
         /// </summary>
         private static void CreateOutputFile(string sequence, string errorCode, string transaction)
         {
@@ -1996,7 +2002,7 @@ namespace ALLALIX.Core.ICD
             // Reuses the input's extension so the output pairs with the claim that produced it.
             // Code page 850 matches how input files are read.
             FileInfo file = new FileInfo(ICDLibrary.GetCombinedPath(_getIcdDirectory, _outputFilename) + _fileExtension);//Filename is output.xxxx,sequence is numbers only (same as input file)
-            using (StreamWriter sw = new StreamWriter(file.OpenWrite(), CodePagesEncodingProvider.Instance.GetEncoding(850)))
+            using (StreamWriter sw = new StreamWriter(file.Create(), CodePagesEncodingProvider.Instance.GetEncoding(850)))
             {
                 sw.Write(transaction);
             }
@@ -2100,6 +2106,7 @@ namespace ALLALIX.Core.ICD
                     if (string.IsNullOrWhiteSpace(pathName))//If there is a bad path in the config file, could cause ICD to go into endless loop.
                     {
                         ICDLibrary.Log.LogInformation("Could not move file/route to Agent. Network " + networkToUse + " not defined in ICD.ini", LogEventIDs.GeneralMethod, "General");
+                        statusCode.SetStatusCode("3001");
                         //Write to Output File
                         CreateOutputFile(sequence, statusCode.Status.ToString(), "");
                         //Write to exception file
@@ -2295,10 +2302,9 @@ namespace ALLALIX.Core.ICD
         private static void WritePayloadToQueue(string type, PayloadQueueFormat queuePayload, string newClaim, string networkFolder)
         {
             var json = JsonConvert.SerializeObject(queuePayload, Formatting.Indented);
-            // Appends to "<type><extension>" in the queue folder, for example "claim.123". Claims
-            // that share an extension are appended to the same file, one indented JSON object
-            // after another.
-            File.AppendAllText(Path.GetFullPath(ICDLibrary.GetCombinedPath(_queueFolder, type) + _fileExtension), json + "\r\n");
+            // Writes "<type><extension>_<time>" in the queue folder, for example
+            // "claim.123_20240101120000000", so claims that share an extension keep a file each.
+            File.AppendAllText(Path.GetFullPath(ICDLibrary.GetCombinedPath(_queueFolder, type) + _fileExtension + "_" + GetNewExtension()), json + "\r\n");
         }
 
         #region Utilities
@@ -2364,26 +2370,41 @@ namespace ALLALIX.Core.ICD
             string fileName = Path.GetFileName(filePath);
             string newFileName = "";
 
-            if (fileName != null)
+            X509Certificate2 cert;
+            try
             {
-                FileInfo exceptionFile = new FileInfo(filePath);
-                // Same "_" marking as SendPayload. For example, "exceptions_123.2024..." becomes
-                // "_xceptions_...".
-                newFileName = ICDLibrary.GetCombinedPath(Path.GetDirectoryName(filePath), "_") + fileName.Remove(0, 1);
-                if (File.Exists(newFileName))
+                if (fileName != null)
                 {
-                    File.Copy(filePath, newFileName, true);//Overwrite if already exists
-                    File.Delete(filePath);
+                    FileInfo exceptionFile = new FileInfo(filePath);
+                    // Same "_" marking as SendPayload. For example, "exceptions_123.2024..." becomes
+                    // "_xceptions_...".
+                    newFileName = ICDLibrary.GetCombinedPath(Path.GetDirectoryName(filePath), "_") + fileName.Remove(0, 1);
+                    if (File.Exists(newFileName))
+                    {
+                        File.Copy(filePath, newFileName, true);//Overwrite if already exists
+                        File.Delete(filePath);
+                    }
+                    else
+                        exceptionFile.MoveTo(newFileName);
                 }
-                else
-                    exceptionFile.MoveTo(newFileName);
+
+                //Get certificate details
+                var tempResult = ICDConfigurationManager.GetValueFromSection("Authentication", "ProviderCertIssuedBy");
+                var certIssuedBy = tempResult.Split(',').ToList();
+
+                cert = CertificateUtils.GetCertificate(certIssuedBy);
             }
-
-            //Get certificate details
-            var tempResult = ICDConfigurationManager.GetValueFromSection("Authentication", "ProviderCertIssuedBy");
-            var certIssuedBy = tempResult.Split(',').ToList();
-
-            var cert = CertificateUtils.GetCertificate(certIssuedBy);
+            catch (Exception e)
+            {
+                // async void: an exception here would end the process, and the path must be
+                // released so that a later scan tries the file again.
+                ICDLibrary.Log.LogError(e.ToString(), LogEventIDs.GeneralError, "General");
+                lock (QueueFilesInProcess)
+                {
+                    QueueFilesInProcess.Remove(filePath);
+                }
+                return;
+            }
 
             if (cert == null)
             {
@@ -2491,7 +2512,7 @@ namespace ALLALIX.Core.ICD
                                     {
                                         if (filePath != null)
                                         {
-                                            File.Move(newFileName, Path.GetFileName(filePath));
+                                            ReverseRename(newFileName, "exception", Path.GetExtension(newFileName));
                                         }
                                         ICDLibrary.Log.LogInformation("File " + Path.GetFileName(filePath) + " not sent. ", LogEventIDs.GeneralMethod, "General");
                                     }
@@ -2603,35 +2624,50 @@ namespace ALLALIX.Core.ICD
             PayloadData payload = new PayloadData();
             string newFileName = "";
 
-            if (fileName != null)
-            {
-                FileInfo payloadFile = new FileInfo(filePath);
-                // Replaces the first letter with "_", for example "claim.123" becomes "_laim.123".
-                // This marks the file as in flight. ReverseRename restores the letter if the send
-                // fails.
-                newFileName = ICDLibrary.GetCombinedPath(Path.GetDirectoryName(filePath), "_") + fileName.Remove(0, 1);//Start with "_" e.g "_laim...."
-                if (File.Exists(newFileName))
-                {
-                    File.Copy(filePath, newFileName, true);//Overwrite if already exists
-                    File.Delete(filePath);
-                }
-                else
-                    payloadFile.MoveTo(newFileName);
-            }
-
+            X509Certificate2 cert;
             try
             {
-                payload = JsonConvert.DeserializeObject<PayloadData>(File.ReadAllText(newFileName).Trim());
+                if (fileName != null)
+                {
+                    FileInfo payloadFile = new FileInfo(filePath);
+                    // Replaces the first letter with "_", for example "claim.123" becomes "_laim.123".
+                    // This marks the file as in flight. ReverseRename restores the letter if the send
+                    // fails.
+                    newFileName = ICDLibrary.GetCombinedPath(Path.GetDirectoryName(filePath), "_") + fileName.Remove(0, 1);//Start with "_" e.g "_laim...."
+                    if (File.Exists(newFileName))
+                    {
+                        File.Copy(filePath, newFileName, true);//Overwrite if already exists
+                        File.Delete(filePath);
+                    }
+                    else
+                        payloadFile.MoveTo(newFileName);
+                }
+
+                try
+                {
+                    payload = JsonConvert.DeserializeObject<PayloadData>(File.ReadAllText(newFileName).Trim());
+                }
+                catch (Exception e)
+                {
+                    ICDLibrary.Log.LogError(e.ToString(), LogEventIDs.GeneralError, "General");
+                }
+
+                //Get certificate details
+                List<string> certIssuedBy = ICDConfigurationManager.GetValueFromSection("Authentication", "ProviderCertIssuedBy").Split(',').ToList();
+
+                cert = CertificateUtils.GetCertificate(certIssuedBy, payload.ProviderID, payload.OfficeID);//Plus provider id and office id
             }
             catch (Exception e)
             {
+                // async void: an exception here would end the process, and the path must be
+                // released so that a later scan tries the file again.
                 ICDLibrary.Log.LogError(e.ToString(), LogEventIDs.GeneralError, "General");
+                lock (QueueFilesInProcess)
+                {
+                    QueueFilesInProcess.Remove(filePath);
+                }
+                return;
             }
-
-            //Get certificate details
-            List<string> certIssuedBy = ICDConfigurationManager.GetValueFromSection("Authentication", "ProviderCertIssuedBy").Split(',').ToList();
-
-            X509Certificate2 cert = CertificateUtils.GetCertificate(certIssuedBy, payload.ProviderID, payload.OfficeID);//Plus provider id and office id
 
             if (cert == null)
             {

@@ -2,10 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using ALLALIX.Core.ICD;
 using ALLALIX.Core.ICD.ITS;
+using ICDServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -23,6 +27,12 @@ namespace ICD.Tests
 
         private TransactionDetail Transaction(ClaimProcessor processor, string payload, string network = null) =>
             new TransactionDetail(payload, icd.InstallationId, processor.ITSHelper) { Network = network };
+
+        private string Log()
+        {
+            using (var stream = new FileStream(Path.Combine(icd.ClaimsFolder, "ICD_Log.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(stream).ReadToEnd();
+        }
 
         private static string Sha256(string text) =>
             Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
@@ -113,6 +123,9 @@ namespace ICD.Tests
             var multiField = Restriction("MultiFieldBlacklist", "\"B01\", \"B02\"", $"\"{IcdEnvironment.Provider}\", \"{IcdEnvironment.Office}\"");
             Assert.True(Process(multiField, Claims.V4).RestrictionFailed);
             Assert.False(Process(multiField, Claims.V4For("610620", "ZZZZZZZZZ")).RestrictionFailed);
+
+            // A field the claim leaves blank holds no blacklisted value.
+            Assert.False(Process(Restriction("Blacklist", "\"C10\"", "\"Jean\""), Claims.V2()).RestrictionFailed);
 
             // CCDWS claims are checked against B01 blacklists only.
             Assert.False(Process(Restriction("Blacklist", "\"A05\"", "\"610099\""), Claims.V4For("610099")).RestrictionFailed);
@@ -215,6 +228,11 @@ namespace ICD.Tests
                     Assert.Equal(icd.Services.Hash("ncpl.json"), processor.NCPLReader.JsonHash, ignoreCase: true);
                     Assert.Equal("NOEP2", processor.NCPLReader.NCPLFileDetail.carriers.Single(c => c.bin == "610555").network[0].network_folder);
 
+                    // A local list with no hash yet is replaced too.
+                    processor.NCPLReader.JsonHash = null;
+                    processor.ITSHelper.SendPayload(Transaction(processor, Claims.V4, "INS"));
+                    Assert.True(IcdEnvironment.Eventually(() => processor.NCPLReader.JsonHash != null));
+
                     var requests = icd.Kept("ncpl-requests.log").Length;
                     var again = Transaction(processor, Claims.V4, "INS");
                     processor.ITSHelper.SendPayload(again);
@@ -244,6 +262,25 @@ namespace ICD.Tests
                 Assert.Matches("^[0-9a-f]{64}$", (string)tokens["SubscriberAddressToken"]);
                 Assert.DoesNotContain("Roux", kept);
 
+                // The debug log names the transaction, not its tokens.
+                icd.SetIni("EnableDebugLogs", "true");
+                ZENLELIXLoggerManager.ReInitializeLog();
+                try
+                {
+                    var logged = Transaction(processor, Claims.V4);
+                    processor.ProcessInput(logged).Wait();
+                    string token = null;
+                    Assert.True(IcdEnvironment.Eventually(() => (token = (string)JObject.Parse(icd.Kept("rli-tokens.log").FirstOrDefault(l => l.Contains(logged.TransactionId)) ?? "{}")["PrimaryToken"]) != null));
+                    var log = Log();
+                    Assert.DoesNotContain(token, log);
+                    Assert.Contains("Sending tokens for Transaction Id: " + logged.TransactionId, log);
+                }
+                finally
+                {
+                    icd.SetIni("EnableDebugLogs", "false");
+                    ZENLELIXLoggerManager.ReInitializeLog();
+                }
+
                 icd.Settings.Failing.Add("RLI");
                 try
                 {
@@ -257,6 +294,62 @@ namespace ICD.Tests
                     foreach (var file in Queued(QueuedFileType.RLIDetail))
                         File.Delete(file);
                 }
+            }
+        }
+
+        [Fact]
+        public void TheItsRetryTimerRunsForAProcessorBuiltAfterAnotherWasDisposed()
+        {
+            new ClaimProcessor(icd.InstallationId).Dispose();
+            using (new ClaimProcessor(icd.InstallationId))
+            {
+                var timer = (System.Timers.Timer)typeof(ClaimProcessor).GetField("ITSQueueTimer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                Assert.True(timer.Enabled);
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ANetworkThatDoesNotAnswerInTimeGivesTheTimeoutStatus()
+        {
+            // Takes the connection and never answers.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var timeout = icd.Ini("NetworkEndpointTimeout");
+            try
+            {
+                icd.SetIni("NetworkEndpointTimeout", "1");
+                var transaction = new TransactionDetail(Claims.V4, icd.InstallationId, null);
+                var status = await ClaimSender.SendClaimToNetwork(transaction, "<request/>", $"https://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/INS");
+                Assert.Equal("1042", status.StatusCode);
+            }
+            finally
+            {
+                icd.SetIni("NetworkEndpointTimeout", timeout);
+                silent.Stop();
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TheCcdwsApiIsTrustedOnlyUnderTheKeystoresRoot()
+        {
+            // Another authority's server certificate with the configured name.
+            var folder = TestCertificates.NewFolder();
+            var other = new ServiceSettings { DataFolder = Path.Combine(folder, "services"), HttpPort = TestCertificates.FreePort(), NetworkPort = TestCertificates.FreePort(), CCDWSPort = TestCertificates.FreePort() };
+            var url = icd.Ini("CCDWSAPIUrl");
+            using (var services = new ServicesHost(other))
+            {
+                services.Start();
+                var transaction = new TransactionDetail(Claims.V4For("610099"), icd.InstallationId, null) { Network = "CCD1" };
+                try
+                {
+                    icd.SetIni("CCDWSAPIUrl", $"https://127.0.0.1:{other.CCDWSPort}/api/ccdws");
+                    Assert.Equal("3011", (await new CCDWSHelper().SendClaimToCCDWSAPI(transaction)).StatusCode);
+                }
+                finally
+                {
+                    icd.SetIni("CCDWSAPIUrl", url);
+                }
+                Assert.Equal("0", (await new CCDWSHelper().SendClaimToCCDWSAPI(transaction)).StatusCode);
             }
         }
 
@@ -278,6 +371,11 @@ namespace ICD.Tests
                     Assert.True(IcdEnvironment.Eventually(() => processor.ErrorCodeDetailsReader.ErrorCodeDetails.Any(d => d.Code == "9999")));
                     Assert.Contains("9999", processor.ErrorCodeDetailsReader.GetErrorCodeDetailsContent());
                     Assert.Equal(ErrorSource.CCDWS, processor.ErrorCodeDetailsReader.ErrorCodeDetails.Single().Source);
+
+                    // Details with no hash yet are replaced too.
+                    processor.ErrorCodeDetailsReader.JsonHash = null;
+                    processor.ITSHelper.SendPayload(Transaction(processor, Claims.V4, "INS"));
+                    Assert.True(IcdEnvironment.Eventually(() => processor.ErrorCodeDetailsReader.JsonHash != null));
                 }
             }
             finally

@@ -66,6 +66,9 @@ namespace ICD.Tests
             Assert.Equal(IcdEnvironment.Provider, detail.ProviderId);
             Assert.Equal(IcdEnvironment.Office, detail.OfficeId);
             Assert.Equal("000101", detail.OfficeSequenceNumber);
+
+            // The older envelope carries markup in the payload as text.
+            Assert.Equal("A<B&C", SOAPFormat.buildPayload("A<B&C", "A04").GetElementsByTagName("ccd:Value")[0].InnerText.Trim());
         }
 
         [Fact]
@@ -73,10 +76,25 @@ namespace ICD.Tests
         {
             var folder = TestCertificates.NewFolder();
             Assert.True(new ValidateNonWindowsPermission().IsAccessAvailable(folder));
+            var icd = IcdEnvironment.Current;
+            File.WriteAllText(Path.Combine(folder, "a"), "a");
+            File.WriteAllText(Path.Combine(folder, "b"), "b");
+            icd.SetIni("MaxFileActionAttempts", "1");
+            try
+            {
+                Assert.False(FileActions.CopyFile(Path.Combine(folder, "a"), Path.Combine(folder, "b"), false));
+                Assert.Equal("b", File.ReadAllText(Path.Combine(folder, "b")));
+                Assert.True(FileActions.CopyFile(Path.Combine(folder, "a"), Path.Combine(folder, "b"), true));
+                Assert.Equal("a", File.ReadAllText(Path.Combine(folder, "b")));
+            }
+            finally
+            {
+                icd.SetIni("MaxFileActionAttempts", "5");
+            }
+
             File.SetUnixFileMode(folder, UnixFileMode.UserRead | UnixFileMode.UserExecute);
             Assert.False(new ValidateNonWindowsPermission().IsAccessAvailable(folder));
 
-            var icd = IcdEnvironment.Current;
             var setup = new INIConfigurationSetup("ICD", new List<string> { "InputFileName", "Missing" });
             Assert.Equal(new List<string> { "claim", "" }, setup.ConfigurationValues);
         }

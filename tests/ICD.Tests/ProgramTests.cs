@@ -119,6 +119,27 @@ namespace ICD.Tests
         }
 
         [Fact]
+        public void AClaimFileThatFailsIsReportedAndTheIcdKeepsRunning()
+        {
+            var timeout = icd.Ini("CCDWSTimeout");
+            try
+            {
+                SetIni("CCDWSTimeout", "never");
+                File.WriteAllText(Claim("claim.104"), Claims.V4For("610099"), FileActions.Encoding850);
+
+                Assert.True(IcdEnvironment.Eventually(() => Log().Contains("Exception occurred processing file: claim.104"), 30000));
+                Assert.True(IcdEnvironment.Eventually(() => icd.Kept("its-exceptions.log").Any(l => l.Contains("ProcessInputFile") && l.Contains("claim.104"))));
+                Assert.Equal("ICD Kestrel WebHost is listening, echo y", client.GetStringAsync("/ICD/Hi?id=y").Result);
+            }
+            finally
+            {
+                SetIni("CCDWSTimeout", timeout);
+                foreach (var file in Directory.GetFiles(icd.ClaimsFolder, "*.104").Concat(Directory.GetFiles(icd.Settings.CCDWSFolders[0])))
+                    File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void TheFirstEndpointThatAnswersWinsAndHttpErrorsMapToStatusCodes()
         {
             var endpoints = icd.Ini("Endpoints");

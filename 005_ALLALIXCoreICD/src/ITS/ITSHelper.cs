@@ -197,9 +197,9 @@ namespace ALLALIX.Core.ICD.ITS
             }
 
             // Cutoff is now minus the window; with the default 1440 a report stamped more than 24
-            // hours ago has passed its window.
-            DateTime exceptionQueueExpiry = DateTime.Now.AddMinutes(-exceptionQueueDays);
-            DateTime claimQueueExpiry = DateTime.Now.AddMinutes(-claimQueueDays);
+            // hours ago has passed its window. Reports and payloads are stamped in UTC.
+            DateTime exceptionQueueExpiry = DateTime.UtcNow.AddMinutes(-exceptionQueueDays);
+            DateTime claimQueueExpiry = DateTime.UtcNow.AddMinutes(-claimQueueDays);
             DateTime rliQueueExpiry = DateTime.Now.AddMinutes(-rliQueueDays);
 
             bool fileSent = false;
@@ -402,7 +402,7 @@ namespace ALLALIX.Core.ICD.ITS
                                                     }
                                                     else
                                                     {
-                                                        ZENLELIXLoggerManager.Logger.Info($"NCPL hash value is different. ITS NCPL Hash: {ncplHash.ToLower().Trim()} Current NCPL Hash: {NCPLReader.JsonHash.ToLower().Trim()} Getting new NCPL file, NCPLBackupId: {ncplBackupId}.");
+                                                        ZENLELIXLoggerManager.Logger.Info($"NCPL hash value is different. ITS NCPL Hash: {ncplHash?.ToLower().Trim()} Current NCPL Hash: {NCPLReader.JsonHash?.ToLower().Trim()} Getting new NCPL file, NCPLBackupId: {ncplBackupId}.");
                                                         var ncplReadResult = await NCPLReader.GetNCPL(ncplBackupId).ConfigureAwait(false);
                                                         LastGetNCPLResult = ncplReadResult;
                                                         LastGetNCPLCalledTimestamp = DateTime.Now;
@@ -421,11 +421,10 @@ namespace ALLALIX.Core.ICD.ITS
                                         }
 
                                         // Unlike the list hash above, this has no lock or backoff;
-                                        // every mismatch forces another download, and a null hash
-                                        // on either side throws.
-                                        if (!errorCodeDetailsHash.ToLower().Trim().Equals(ErrorCodeDetailsReader.JsonHash.ToLower().Trim()))
+                                        // every mismatch forces another download.
+                                        if (!String.Equals(errorCodeDetailsHash?.Trim(), ErrorCodeDetailsReader.JsonHash?.Trim(), StringComparison.OrdinalIgnoreCase))
                                         {
-                                            ZENLELIXLoggerManager.Logger.Info($"ErrorCodeDetails hash value is different. ITS ErrorCodeDetails Hash: {errorCodeDetailsHash.ToLower().Trim()} Current ErrorCodeDetails Hash: {ErrorCodeDetailsReader.JsonHash.ToLower().Trim()} Getting new ErrorCodeDetails file.");
+                                            ZENLELIXLoggerManager.Logger.Info($"ErrorCodeDetails hash value is different. ITS ErrorCodeDetails Hash: {errorCodeDetailsHash?.ToLower().Trim()} Current ErrorCodeDetails Hash: {ErrorCodeDetailsReader.JsonHash?.ToLower().Trim()} Getting new ErrorCodeDetails file.");
                                             ErrorCodeDetailsReader.GetErrorCodeDetails(forceDownload: true);
                                         }
 

@@ -78,7 +78,7 @@ namespace ALLALIX.Core.ICD.ITS
                     handler.UseProxy = false;
                     using (var httpClient = new HttpClient(handler))
                     {
-                        ZENLELIXLoggerManager.Logger.Debug($"Sending {submitTokenRequest} to RLI Generator Web API at {baseUrl}");
+                        ZENLELIXLoggerManager.Logger.Debug($"Sending tokens for Transaction Id: {submitTokenRequest.TransactionId} to RLI Generator Web API at {baseUrl}");
 
                         string clientTimeout = ICDConfigurationManager.GetValueFromSection("ICD", "RLITimeout");
                         if (String.IsNullOrWhiteSpace(clientTimeout))
@@ -88,7 +88,7 @@ namespace ALLALIX.Core.ICD.ITS
                         }
 
                         CertificateDetail details = CertificateHelper.GetCertificateDetails(clientCertificate);
-                        string sentJson = String.Format("{0}{1}{2}", requestJson, Environment.NewLine, details);
+                        string sentJson = String.Format("Transaction Id: {0}{1}{2}", submitTokenRequest.TransactionId, Environment.NewLine, details);
                         ZENLELIXLoggerManager.Logger.Debug($"Sending SubmitTokens request to RLI.{Environment.NewLine}Request: {sentJson}");
 
                         httpClient.DefaultRequestHeaders.Accept.Add(

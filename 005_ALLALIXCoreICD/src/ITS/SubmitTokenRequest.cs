@@ -15,7 +15,7 @@ namespace ALLALIX.Core.ICD.ITS
         public string TransactionId { get; set; }
 
         /// <summary>
-        /// Prints all token values, and the debug log before sending includes this text.
+        /// Prints all token values; the debug log before sending names only the transaction id.
         /// </summary>
         public override string ToString()
         {

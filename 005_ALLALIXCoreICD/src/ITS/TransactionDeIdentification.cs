@@ -87,9 +87,8 @@ namespace ALLALIX.Core.ICD.ITS
             if (d09 != null && !string.IsNullOrWhiteSpace(d09.ToString()))
             {
                 // Keeps the first two characters and puts "H0H0" after them, for example "K1A0B1"
-                // becomes "K1H0H0". Replace swaps every occurrence of the tail text, not just the
-                // tail itself.
-                cdamsg.SetProperty("D09", d09.ToString().Replace(d09.ToString().Substring(2), "H0H0"));
+                // becomes "K1H0H0".
+                cdamsg.SetProperty("D09", d09.ToString().Substring(0, Math.Min(2, d09.ToString().Length)) + "H0H0");
             }
             cdamsg.SetProperty("D10", new string('E', 1));
             cdamsg.SetProperty("E02", new string('X', 8));
@@ -160,7 +159,7 @@ namespace ALLALIX.Core.ICD.ITS
             {
                 // Version 4 pads the replacement with spaces, so "H0H0" plus three spaces follows
                 // the two kept characters.
-                cdamsg.SetProperty("D09", d09.ToString().Replace(d09.ToString().Substring(2), "H0H0   "));
+                cdamsg.SetProperty("D09", d09.ToString().Substring(0, Math.Min(2, d09.ToString().Length)) + "H0H0   ");
             }
             cdamsg.SetProperty("D10", new string('E', 1));
             cdamsg.SetProperty("D11", Convert.ToInt32(0));
@@ -180,7 +179,7 @@ namespace ALLALIX.Core.ICD.ITS
             {
                 // The secondary subscriber's postal code gets the same two-character truncation as
                 // D09.
-                cdamsg.SetProperty("E15", e15.ToString().Replace(e15.ToString().Substring(2), "H0H0   "));
+                cdamsg.SetProperty("E15", e15.ToString().Substring(0, Math.Min(2, e15.ToString().Length)) + "H0H0   ");
             }
             cdamsg.SetProperty("E16", new string('E', 1));
             cdamsg.SetProperty("E17", Convert.ToInt32(0));
