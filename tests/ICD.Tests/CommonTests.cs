@@ -67,12 +67,9 @@ namespace ICD.Tests
             logger.Info("first entry");
             logger.Warn("second entry");
 
-            using (var stream = new FileStream(Path.Combine(folder, "ICD_Log.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                var text = new StreamReader(stream).ReadToEnd();
-                Assert.Contains("INFO  - first entry", text);
-                Assert.Contains("WARN  - second entry", text);
-            }
+            var text = IcdEnvironment.ReadShared(Path.Combine(folder, "ICD_Log.log"));
+            Assert.Contains("INFO  - first entry", text);
+            Assert.Contains("WARN  - second entry", text);
             var entries = JArray.Parse(logger.LastLines);
             Assert.Equal("second entry", (string)entries[0]["Message"]);
             Assert.Equal("WARN", (string)entries[0]["Level"]);
@@ -82,8 +79,7 @@ namespace ICD.Tests
             // and the first one's file is closed.
             var log = Path.Combine(folder, "ICD_Log.log");
             new Logger("ICD", folder).Info("entry of the second logger");
-            using (var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                Assert.Contains("entry of the second logger", new StreamReader(stream).ReadToEnd());
+            Assert.Contains("entry of the second logger", IcdEnvironment.ReadShared(log));
             Assert.Single(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget == log);
         }
     }

@@ -28,12 +28,6 @@ namespace ICD.Tests
         private TransactionDetail Transaction(ClaimProcessor processor, string payload, string network = null) =>
             new TransactionDetail(payload, icd.InstallationId, processor.ITSHelper) { Network = network };
 
-        private string Log()
-        {
-            using (var stream = new FileStream(Path.Combine(icd.ClaimsFolder, "ICD_Log.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                return new StreamReader(stream).ReadToEnd();
-        }
-
         private static string Sha256(string text) =>
             Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
@@ -271,7 +265,7 @@ namespace ICD.Tests
                     processor.ProcessInput(logged).Wait();
                     string token = null;
                     Assert.True(IcdEnvironment.Eventually(() => (token = (string)JObject.Parse(icd.Kept("rli-tokens.log").FirstOrDefault(l => l.Contains(logged.TransactionId)) ?? "{}")["PrimaryToken"]) != null));
-                    var log = Log();
+                    var log = icd.Log();
                     Assert.DoesNotContain(token, log);
                     Assert.Contains("Sending tokens for Transaction Id: " + logged.TransactionId, log);
                 }

@@ -116,6 +116,17 @@ namespace ICD.Tests
             ICDConfigurationManager.Init(IniPath);
         }
 
+        /// <summary>
+        /// A file's text while its writer, such as the logger, still holds it open.
+        /// </summary>
+        public static string ReadShared(string path)
+        {
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(stream).ReadToEnd();
+        }
+
+        public string Log() => ReadShared(Path.Combine(ClaimsFolder, "ICD_Log.log"));
+
         public string ServiceData(string name) => Path.Combine(Settings.DataFolder, name);
 
         /// <summary>

@@ -33,12 +33,6 @@ namespace ICD.Tests
             return program;
         }
 
-        private static string ReadShared(string path)
-        {
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                return new StreamReader(stream).ReadToEnd();
-        }
-
         private static Process Start(string program, string arguments, StringBuilder output)
         {
             // Started from another folder than the program's.
@@ -70,7 +64,7 @@ namespace ICD.Tests
                 {
                     // Started once the last watcher is; Ctrl+C is handled from then on.
                     var log = Path.Combine(folder, "claims", "ICD_Log.log");
-                    Assert.True(IcdEnvironment.Eventually(() => File.Exists(log) && ReadShared(log).Contains("Network file watchers started."), 90000), output.ToString());
+                    Assert.True(IcdEnvironment.Eventually(() => File.Exists(log) && IcdEnvironment.ReadShared(log).Contains("Network file watchers started."), 90000), output.ToString());
                     System.Threading.Thread.Sleep(1000);
                     Assert.Matches(new Regex(@"^InstallationID=[0-9a-f\-]{36}\s*$", RegexOptions.Multiline), File.ReadAllText(Path.Combine(program, "ICD.ini")));
 

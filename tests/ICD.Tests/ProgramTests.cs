@@ -48,13 +48,7 @@ namespace ICD.Tests
 
         private string Claim(string name) => Path.Combine(icd.ClaimsFolder, name);
 
-        private string Log()
-        {
-            using (var stream = new FileStream(Claim("ICD_Log.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                return new StreamReader(stream).ReadToEnd();
-        }
-
-        private int Restarts() => Log().Split("Network file watchers restarted.").Length;
+        private int Restarts() => icd.Log().Split("Network file watchers restarted.").Length;
 
         /// <summary>
         /// Changes ICD.ini and waits until the ICD has restarted its watchers for it.
@@ -127,7 +121,7 @@ namespace ICD.Tests
                 SetIni("CCDWSTimeout", "never");
                 File.WriteAllText(Claim("claim.104"), Claims.V4For("610099"), FileActions.Encoding850);
 
-                Assert.True(IcdEnvironment.Eventually(() => Log().Contains("Exception occurred processing file: claim.104"), 30000));
+                Assert.True(IcdEnvironment.Eventually(() => icd.Log().Contains("Exception occurred processing file: claim.104"), 30000));
                 Assert.True(IcdEnvironment.Eventually(() => icd.Kept("its-exceptions.log").Any(l => l.Contains("ProcessInputFile") && l.Contains("claim.104"))));
                 Assert.Equal("ICD Kestrel WebHost is listening, echo y", client.GetStringAsync("/ICD/Hi?id=y").Result);
             }
@@ -217,8 +211,8 @@ namespace ICD.Tests
             {
                 SetIni("RLITimeout", "60001");
 
-                Assert.Contains("Ini file changed.", Log());
-                Assert.Contains("Input watcher restarted.", Log());
+                Assert.Contains("Ini file changed.", icd.Log());
+                Assert.Contains("Input watcher restarted.", icd.Log());
                 Assert.False(File.Exists(old));
                 Assert.True(File.Exists(recent));
             }
