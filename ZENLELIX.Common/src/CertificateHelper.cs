@@ -112,8 +112,7 @@ namespace ZENLELIX.Common
                 Email = email,
                 Issuer = subjectIssuer,
                 PartyType = partyType,
-                PartyIssuer = partyIssuer,   // still combined here;
-                                             // we'll split below
+                PartyIssuer = partyIssuer, // still combined here; split below
                 SiteIssuer = siteIssuer,
                 AdditionalPartyId = additionalPartyId,
                 SerialNumber = certificate.SerialNumber,
@@ -121,24 +120,20 @@ namespace ZENLELIX.Common
                 Expiry = certificate.NotAfter
             };
 
-            // Now split PartyIssuer into (PartyIssuer + ProviderNumber)
-            (string first, string second) parsed = SplitIssuerNumber(result.PartyIssuer);
-            result.PartyIssuer = parsed.first;
-            result.ProviderNumber = parsed.second; // may be null if no identifier
+            // Now split PartyIssuer into (PartyIssuer + ProviderNumber); ProviderNumber may be null if no identifier
+            (result.PartyIssuer, result.ProviderNumber) = SplitIssuerNumber(result.PartyIssuer);
 
-            // Split SiteIssuer into (SiteIssuer + OfficeNumber)
-            (string first, string second) parsedSite = SplitIssuerNumber(result.SiteIssuer);
-            result.SiteIssuer = parsedSite.first;
-            result.OfficeNumber = parsedSite.second; // may be null if no identifier
+            // Split SiteIssuer into (SiteIssuer + OfficeNumber); OfficeNumber may be null if no identifier
+            (result.SiteIssuer, result.OfficeNumber) = SplitIssuerNumber(result.SiteIssuer);
 
             return result;
         }
 
         /// <summary>
-        /// Split "partyIssuer.issuerIdentifier" on the last '.'
-        /// Returns (partyIssuer, issuerIdentifierOrNull)
+        /// Split "issuer.identifier" on the last '.'
+        /// Returns (issuer, identifierOrNull)
         /// </summary>
-        private static (string partyIssuer, string partyIdentifier) SplitIssuerNumber(string issuerField)
+        private static (string issuer, string identifier) SplitIssuerNumber(string issuerField)
         {
             if (string.IsNullOrWhiteSpace(issuerField))
                 return (issuerField, null);
