@@ -167,9 +167,7 @@ namespace QuariVio.Common
                 //write data to web service in JSON format
                 using (var streamWriter = new StreamWriter(webrequest.GetRequestStream()))
                 {
-                    string json = JsonConvert.SerializeObject(newQuariVioRequest);
-
-                    streamWriter.Write(json);
+                    streamWriter.Write(JsonConvert.SerializeObject(newQuariVioRequest));
                     streamWriter.Flush();
                 }
                 //read data from web service
@@ -180,9 +178,8 @@ namespace QuariVio.Common
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
                         _logger.Info("Received an HttpStatusCode.OK response from QuariVio web service.");
-                        var encoding = Encoding.UTF8;
                         string webresponsestr;
-                        using (var reader = new StreamReader(response.GetResponseStream(), encoding))
+                        using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                         {
                             webresponsestr = reader.ReadToEnd();
                         }
@@ -190,9 +187,9 @@ namespace QuariVio.Common
                         var webResponse = JsonConvert.DeserializeObject<GetNewQuariVioResponse>(webresponsestr);
                         // The response holds a base64 certificate collection that may include the
                         // issuing CA, the root and the signed client certificate.
-                        var certificateBase64Encoded = Convert.FromBase64String(webResponse.CertificateResponse);
+                        var certificateBytes = Convert.FromBase64String(webResponse.CertificateResponse);
                         var certCollection = new X509Certificate2Collection();
-                        certCollection.Import(certificateBase64Encoded);
+                        certCollection.Import(certificateBytes);
                         bool isCertificatesImported = false;
 
                         //add only required certificates into certificate store  (client cert only when renewal token is provided or signed certificate when CSR is provided)

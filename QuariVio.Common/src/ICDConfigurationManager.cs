@@ -135,7 +135,7 @@ namespace QuariVio.Common
         /// Gets all the configuration sections.
         /// </summary>
         /// <param name="section">Identifies the configuration section</param>
-        /// /// <param name="key">Identifies the configuration key</param>
+        /// <param name="key">Identifies the configuration key</param>
         /// <returns>Enumerable containing configuration sections</returns>
         public static IEnumerable<string> GetArrayFromSection(string section, string key)
         {
