@@ -12,18 +12,17 @@ namespace QuariVio.CSRGenerator
     {
         public string GenerateCertificateRequest(out RSACryptoServiceProvider privateKey)
         {
-            const string proGIdentKey = "X509Enrollment.CX509PrivateKey";
-            Type keyType = Type.GetTypeFromProgID(proGIdentKey);
-            IX509PrivateKey key;
+            const string privateKeyProgId = "X509Enrollment.CX509PrivateKey";
+            Type keyType = Type.GetTypeFromProgID(privateKeyProgId);
             if (keyType == null)
             {
-                throw new Exception($"{proGIdentKey} is not available on your system: 0x80040154 (REGDB_E_CLASSNOTREG)");
+                throw new Exception($"{privateKeyProgId} is not available on your system: 0x80040154 (REGDB_E_CLASSNOTREG)");
             }
-            key = Activator.CreateInstance(keyType) as IX509PrivateKey;
+            IX509PrivateKey key = Activator.CreateInstance(keyType) as IX509PrivateKey;
             if (key == null)
             {
                 throw new Exception(
-                    $"Your certlib does not know an implementation of {proGIdentKey} (in HKLM:\\SOFTWARE\\Classes\\Interface\\)!");
+                    $"Your certlib does not know an implementation of {privateKeyProgId} (in HKLM:\\SOFTWARE\\Classes\\Interface\\)!");
             }
             // A fresh GUID gives each call its own key container in the current user's store, so
             // earlier keys are never overwritten.
@@ -50,36 +49,35 @@ namespace QuariVio.CSRGenerator
             var exportBlob = key.Export("PRIVATEBLOB", EncodingType.XCN_CRYPT_STRING_BASE64);
             var keyData = Convert.FromBase64String(exportBlob);
             privateKey.ImportCspBlob(keyData);
-            const string CertromIssuerKey = "X509Enrollment.CX509CertificateRequestPkcs10";
-            Type requestType = Type.GetTypeFromProgID(CertromIssuerKey);
+            const string requestProgId = "X509Enrollment.CX509CertificateRequestPkcs10";
+            Type requestType = Type.GetTypeFromProgID(requestProgId);
             if (requestType == null)
             {
-                throw new Exception($"{CertromIssuerKey} is not available on your system: 0x80040154 (REGDB_E_CLASSNOTREG)");
+                throw new Exception($"{requestProgId} is not available on your system: 0x80040154 (REGDB_E_CLASSNOTREG)");
             }
             IX509CertificateRequestPkcs10 request = Activator.CreateInstance(requestType) as IX509CertificateRequestPkcs10;
             if (request == null)
             {
                 throw new Exception(
-                    $"Your certlib does not know an implementation of {CertromIssuerKey} (in HKLM:\\SOFTWARE\\Classes\\Interface\\)!");
+                    $"Your certlib does not know an implementation of {requestProgId} (in HKLM:\\SOFTWARE\\Classes\\Interface\\)!");
             }
             // Null template builds the request straight from the key in the user context.
             request.InitializeFromPrivateKey(X509CertificateEnrollmentContext.ContextUser, key, null);
-            const string EnrollKey = "X509Enrollment.CX509Enrollment";
-            Type enrollType = Type.GetTypeFromProgID(EnrollKey);
+            const string enrollmentProgId = "X509Enrollment.CX509Enrollment";
+            Type enrollType = Type.GetTypeFromProgID(enrollmentProgId);
             if (enrollType == null)
             {
-                throw new Exception($"{EnrollKey} is not available on your system: 0x80040154 (REGDB_E_CLASSNOTREG)");
+                throw new Exception($"{enrollmentProgId} is not available on your system: 0x80040154 (REGDB_E_CLASSNOTREG)");
             }
             IX509Enrollment enroll = Activator.CreateInstance(enrollType) as IX509Enrollment;
             if (enroll == null)
             {
                 throw new Exception(
-                    $"Your certlib does not know an implementation of {EnrollKey} (in HKLM:\\SOFTWARE\\Classes\\Interface\\)!");
+                    $"Your certlib does not know an implementation of {enrollmentProgId} (in HKLM:\\SOFTWARE\\Classes\\Interface\\)!");
             }
             enroll.InitializeFromRequest(request);
             // Returns base64 text of the request.
-            var X509CertificateRequestAsString = enroll.CreateRequest(EncodingType.XCN_CRYPT_STRING_BASE64);
-            return X509CertificateRequestAsString;
+            return enroll.CreateRequest(EncodingType.XCN_CRYPT_STRING_BASE64);
         }
     }
 }
