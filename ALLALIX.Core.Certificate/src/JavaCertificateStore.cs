@@ -102,7 +102,7 @@ namespace ALLALIX.Core.Certificate
             ReloadAllCertificates();
         }
 
-        // ---------------- ReloadAllCertificates (cached + single-flight) ----------------
+        // ---------------- ReloadAllCertificates ----------------
 
         private static readonly object PrivateKeysCleanupLock = new object();
         /// <summary>
@@ -297,7 +297,7 @@ namespace ALLALIX.Core.Certificate
                     {
                         foreach (var ad in aliases)
                         {
-                            if (!ad.Alias.ToString().Contains(alias))
+                            if (!ad.Alias.Contains(alias))
                             {
                                 workingAlias = ad.Alias;
                                 _logger.Info($"{os} - AddCertificate: {aliases.Count} Aliases returned, using '{workingAlias}' as an alias");
@@ -322,15 +322,15 @@ namespace ALLALIX.Core.Certificate
                         $"-srcalias \"{EscapeArg(workingAlias)}\" " +
                         $"-destalias \"{EscapeArg(alias)}\" " +
                         $"-noprompt",
-                        AppContext.BaseDirectory, 15000, out var stdout1, out var stderr1);
+                        AppContext.BaseDirectory, 15000, out var stdout, out var stderr);
 
-                    if (!string.IsNullOrWhiteSpace(stdout1))
+                    if (!string.IsNullOrWhiteSpace(stdout))
                     {
-                        _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Output: {stdout1}");
+                        _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Output: {stdout}");
                     }
-                    if (!string.IsNullOrWhiteSpace(stderr1))
+                    if (!string.IsNullOrWhiteSpace(stderr))
                     {
-                        _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Error: {stderr1}");
+                        _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Error: {stderr}");
                     }
                     File.Delete(tempFile);
                 }
@@ -371,7 +371,7 @@ namespace ALLALIX.Core.Certificate
             ReloadAllCertificates();
         }
 
-        // ---------------- Snapshot build (no LINQ) ----------------
+        // ---------------- Snapshot build ----------------
 
         private Snapshot BuildSnapshot(List<X509Certificate2> certs)
         {
@@ -417,11 +417,11 @@ namespace ALLALIX.Core.Certificate
                         if (!serverByName.TryGetValue(key, out var cur) || cert.NotAfter > cur.NotAfter)
                             serverByName[key] = cert;
 
-                        var name1 = infoCert?.Name;
-                        if (!string.IsNullOrWhiteSpace(name1))
+                        var certName = infoCert?.Name;
+                        if (!string.IsNullOrWhiteSpace(certName))
                         {
-                            if (!serverByCertName.TryGetValue(name1, out var curCert) || cert.NotAfter > curCert.NotAfter)
-                                serverByCertName[name1] = cert;
+                            if (!serverByCertName.TryGetValue(certName, out var curCert) || cert.NotAfter > curCert.NotAfter)
+                                serverByCertName[certName] = cert;
                         }
                     }
 
@@ -458,7 +458,7 @@ namespace ALLALIX.Core.Certificate
             return new Snapshot(all, byThumb, serverByName, serverByCertName, clientByProvider);
         }
 
-        // ---------------- JAVA-SPECIFIC OPERATIONS (as-is) ----------------
+        // ---------------- JAVA-SPECIFIC OPERATIONS ----------------
 
         public void GenerateKeyPair(string alias)
         {
@@ -477,16 +477,16 @@ namespace ALLALIX.Core.Certificate
                                 $"-validity 365 " +
                                 $"-keyalg RSA " +
                                 $"-keysize 2048 " +
-                                $"-noprompt\"",
-                                _workingDirectory, 15000, out var stdout1, out var stderr1);
+                                $"-noprompt",
+                                _workingDirectory, 15000, out var stdout, out var stderr);
 
-                if (!string.IsNullOrWhiteSpace(stdout1))
+                if (!string.IsNullOrWhiteSpace(stdout))
                 {
-                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Output: {stdout1}");
+                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Output: {stdout}");
                 }
-                if (!string.IsNullOrWhiteSpace(stderr1))
+                if (!string.IsNullOrWhiteSpace(stderr))
                 {
-                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Error: {stderr1}");
+                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Error: {stderr}");
                 }
             }
             catch (Exception e)
@@ -508,14 +508,14 @@ namespace ALLALIX.Core.Certificate
 
                 RunProcess("keytool",
                                 $@"-certreq -alias ""{EscapeArg(alias)}"" -file ""{filePath}"" -keystore ""{EscapeArg(_keystoreFilePath)}"" -storepass ""{EscapeArg(_password)}"" -keypass ""{EscapeArg(_password)}"" -noprompt",
-                                _workingDirectory, 15000, out var stdout1, out var stderr1);
+                                _workingDirectory, 15000, out var stdout, out var stderr);
 
                 // keytool's exit code is not checked. The missing output file is the failure
                 // signal, and the error includes keytool's output.
                 if (!File.Exists(filePath))
                 {
-                    _logger.Error($"Error in generating certificate request. KEYTOOL OUTPUT: {stdout1}, KEYTOOL ERROR: {stderr1}");
-                    throw new Exception($"Error in generating certificate request. KEYTOOL OUTPUT: {stdout1}, KEYTOOL ERROR: {stderr1}");
+                    _logger.Error($"Error in generating certificate request. KEYTOOL OUTPUT: {stdout}, KEYTOOL ERROR: {stderr}");
+                    throw new Exception($"Error in generating certificate request. KEYTOOL OUTPUT: {stdout}, KEYTOOL ERROR: {stderr}");
                 }
 
                 var request = new StringBuilder();
@@ -552,15 +552,15 @@ namespace ALLALIX.Core.Certificate
 
                 RunProcess("keytool",
                                 $@"-import -alias ""{EscapeArg(alias)}"" -file ""{filePath}"" -keystore ""{EscapeArg(_keystoreFilePath)}"" -storepass ""{EscapeArg(_password)}"" -keypass ""{EscapeArg(_password)}"" -noprompt -trustcacerts",
-                                _workingDirectory, 15000, out var stdout1, out var stderr1);
+                                _workingDirectory, 15000, out var stdout, out var stderr);
 
-                if (!string.IsNullOrWhiteSpace(stdout1))
+                if (!string.IsNullOrWhiteSpace(stdout))
                 {
-                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Output: {stdout1}");
+                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Output: {stdout}");
                 }
-                if (!string.IsNullOrWhiteSpace(stderr1))
+                if (!string.IsNullOrWhiteSpace(stderr))
                 {
-                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Error: {stderr1}");
+                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Error: {stderr}");
                 }
                 File.Delete(filePath);
 
@@ -586,15 +586,15 @@ namespace ALLALIX.Core.Certificate
             {
                 RunProcess("keytool",
                                 $"-changealias -alias \"{EscapeArg(currentKeyAlias)}\" -destalias \"{EscapeArg(newKeyAlias)}\" -keypass \"{EscapeArg(_password)}\" -keystore \"{EscapeArg(_keystoreFilePath)}\" -storepass \"{EscapeArg(_password)}\" -noprompt",
-                                _workingDirectory, 15000, out var stdout1, out var stderr1);
+                                _workingDirectory, 15000, out var stdout, out var stderr);
 
-                if (!string.IsNullOrWhiteSpace(stdout1))
+                if (!string.IsNullOrWhiteSpace(stdout))
                 {
-                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Output: {stdout1}");
+                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Output: {stdout}");
                 }
-                if (!string.IsNullOrWhiteSpace(stderr1))
+                if (!string.IsNullOrWhiteSpace(stderr))
                 {
-                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Error: {stderr1}");
+                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Error: {stderr}");
                 }
 
                 ReloadAllCertificates();
@@ -615,15 +615,15 @@ namespace ALLALIX.Core.Certificate
             {
                 RunProcess("keytool",
                                 $"-delete -noprompt -alias \"{EscapeArg(alias)}\" -keystore \"{EscapeArg(_keystoreFilePath)}\" -storepass \"{EscapeArg(_password)}\"",
-                                AppContext.BaseDirectory, 15000, out var stdout1, out var stderr1);
+                                AppContext.BaseDirectory, 15000, out var stdout, out var stderr);
 
-                if (!string.IsNullOrWhiteSpace(stdout1))
+                if (!string.IsNullOrWhiteSpace(stdout))
                 {
-                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Output: {stdout1}");
+                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Output: {stdout}");
                 }
-                if (!string.IsNullOrWhiteSpace(stderr1))
+                if (!string.IsNullOrWhiteSpace(stderr))
                 {
-                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Error: {stderr1}");
+                    _logger.Debug($"JavaCertificateStore: GenerateKeyPair - Error: {stderr}");
                 }
 
                 ReloadAllCertificates();
