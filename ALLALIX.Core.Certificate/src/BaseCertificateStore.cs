@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using ExtensionMethods = ZENLELIX.Common.ExtensionMethods;
 
 namespace ALLALIX.Core.Certificate
 {

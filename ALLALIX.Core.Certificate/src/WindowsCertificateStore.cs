@@ -47,16 +47,6 @@ namespace ALLALIX.Core.Certificate
             try
             {
                 var certs = new List<X509Certificate2>(capacity: 200);
-                var rootCertificates = new List<X509Certificate2>();
-
-                using (var rootStore = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
-                {
-                    rootStore.Open(OpenFlags.OpenExistingOnly);
-                    foreach (var cert in rootStore.Certificates)
-                    {
-                        rootCertificates.Add(new X509Certificate2(cert));
-                    }
-                }
 
                 using (var store = new X509Store(_storeName, _storeLocation))
                 {
