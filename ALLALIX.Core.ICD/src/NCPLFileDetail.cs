@@ -64,8 +64,8 @@ namespace ALLALIX.Core.ICD
     }
 
     /// <summary>
-    /// The numbered classes such as Name1 and Notes1 all share the same en/fr shape; each stays a
-    /// separate type for the property that uses it.
+    /// The en/fr classes such as ClaimsProcessorName and AddressNotes all share one shape; each
+    /// stays a separate type for the property that uses it.
     /// </summary>
     public class Name
     {
@@ -109,11 +109,11 @@ namespace ALLALIX.Core.ICD
     public class Claims_Processor
     {
         public string change_date { get; set; }
-        public Name1 name { get; set; }
+        public ClaimsProcessorName name { get; set; }
         public Short_Name short_name { get; set; }
     }
 
-    public class Name1
+    public class ClaimsProcessorName
     {
         public string en { get; set; }
         public string fr { get; set; }
@@ -129,10 +129,10 @@ namespace ALLALIX.Core.ICD
     {
         public string change_date { get; set; }
         public string value { get; set; }
-        public Name2 name { get; set; }
+        public TelephoneName name { get; set; }
     }
 
-    public class Name2
+    public class TelephoneName
     {
         public string en { get; set; }
         public string fr { get; set; }
@@ -146,10 +146,10 @@ namespace ALLALIX.Core.ICD
         public string province { get; set; }
         public string postal_code { get; set; }
         public string attention { get; set; }
-        public Notes1 notes { get; set; }
+        public AddressNotes notes { get; set; }
     }
 
-    public class Notes1
+    public class AddressNotes
     {
         public string en { get; set; }
         public string fr { get; set; }
@@ -157,10 +157,10 @@ namespace ALLALIX.Core.ICD
 
     public class NCPLNetwork
     {
-        public Telephone1[] telephone { get; set; }
+        public NetworkTelephone[] telephone { get; set; }
         public Load load { get; set; }
         public string network_folder { get; set; }
-        public Name3 name { get; set; }
+        public NetworkName name { get; set; }
         public string change_date { get; set; }
     }
 
@@ -173,20 +173,20 @@ namespace ALLALIX.Core.ICD
         public int percent { get; set; }
     }
 
-    public class Name3
+    public class NetworkName
     {
         public string en { get; set; }
         public string fr { get; set; }
     }
 
-    public class Telephone1
+    public class NetworkTelephone
     {
-        public Name4 name { get; set; }
+        public NetworkTelephoneName name { get; set; }
         public string change_date { get; set; }
         public string phone { get; set; }
     }
 
-    public class Name4
+    public class NetworkTelephoneName
     {
         public string en { get; set; }
         public string fr { get; set; }
