@@ -51,12 +51,9 @@ namespace ALLALIX.Core.ICD
             {
                 if (ITSQueueTimer == null)
                 {
-                    lock (ITSQueueTimerLock)
-                    {
-                        ITSQueueTimer = new Timer(ITSRetryInterval * 60 * 1000);
-                        ITSQueueTimer.Elapsed += OnTimedEvent;
-                        ITSQueueTimer.Start();
-                    }
+                    ITSQueueTimer = new Timer(ITSRetryInterval * 60 * 1000);
+                    ITSQueueTimer.Elapsed += OnTimedEvent;
+                    ITSQueueTimer.Start();
                 }
             }
 
@@ -299,10 +296,9 @@ namespace ALLALIX.Core.ICD
 
                 // With no successful endpoint the status of the last endpoint tried is returned;
                 // 1045 covers an empty list.
-                var finalResponse = !networkResponses.Any()
-                                    ? new WebStatus() { StatusCode = "1045", SequenceNumber = transaction.OfficeSequenceNumber }
-                                    : networkResponses.Last();
-                return finalResponse;
+                return !networkResponses.Any()
+                       ? new WebStatus() { StatusCode = "1045", SequenceNumber = transaction.OfficeSequenceNumber }
+                       : networkResponses.Last();
             }
             catch (Exception e)
             {
