@@ -16,12 +16,8 @@ namespace ALLALIX.Core.ICD
     /// </summary>
     public class CertificateUtils
     {
-        private static readonly bool IsRunning;
-        private static readonly object TryLock;
         static CertificateUtils()
         {
-            IsRunning = false;
-            TryLock = new object();
             InitializeCertificateStore();
         }
 

@@ -17,7 +17,6 @@ namespace ALLALIX.Core.ICD
     public class ErrorCodeDetailsReader
     {
         private string ErrorCodeDetailsFileContent;
-        private readonly string InstallationId;
         private readonly string ErrorCodeDetailsFilePath;
         public ErrorCodeDetail[] ErrorCodeDetails;
         public int ErrorCodeDetailsReturnCode;

@@ -145,7 +145,7 @@ namespace ALLALIX.Core.ICD.ITS
             cdamsg.SetProperty("C09", Convert.ToInt32(1)); //string(2) - 2 alpha-numeric characters
             cdamsg.SetProperty("C10", new string('X', 25));
             cdamsg.SetProperty("C16", new DateTime(1970, 1, 1));
-            cdamsg.SetProperty("C17", Convert.ToInt32(0));
+            cdamsg.SetProperty("C17", 0);
             var d01 = CdaNetMessageExtension.GetFirstFieldValue(cdamsg, "D01");
             cdamsg.SetProperty("D01", (d01 == null) ? new DateTime(1, 1, 1) : new DateTime(((DateTime)d01).Year, 1, 1));
             cdamsg.SetProperty("D02", new string('X', 25));
@@ -162,12 +162,12 @@ namespace ALLALIX.Core.ICD.ITS
                 cdamsg.SetProperty("D09", d09.ToString().Substring(0, Math.Min(2, d09.ToString().Length)) + "H0H0   ");
             }
             cdamsg.SetProperty("D10", new string('E', 1));
-            cdamsg.SetProperty("D11", Convert.ToInt32(0));
+            cdamsg.SetProperty("D11", 0);
             cdamsg.SetProperty("E02", new string('X', 12));
             cdamsg.SetProperty("E03", new string('X', 12));
             cdamsg.SetProperty("E04", new DateTime(1970, 1, 1));
             cdamsg.SetProperty("E06", Convert.ToInt32(5)); //string(6) - 6 alpha-numeric characters
-            cdamsg.SetProperty("E07", Convert.ToInt32(0)); 
+            cdamsg.SetProperty("E07", 0); 
             cdamsg.SetProperty("E08", new string('X', 25));
             cdamsg.SetProperty("E09", new string('X', 15)); //string(16)
             cdamsg.SetProperty("E10", new string('X', 1));
@@ -182,7 +182,7 @@ namespace ALLALIX.Core.ICD.ITS
                 cdamsg.SetProperty("E15", e15.ToString().Substring(0, Math.Min(2, e15.ToString().Length)) + "H0H0   ");
             }
             cdamsg.SetProperty("E16", new string('E', 1));
-            cdamsg.SetProperty("E17", Convert.ToInt32(0));
+            cdamsg.SetProperty("E17", 0);
             var f02 = CdaNetMessageExtension.GetFirstFieldValue(cdamsg, "F02");
             cdamsg.SetProperty("F02", (f02 == null) ? new DateTime(1, 1, 1) : new DateTime(((DateTime)f02).Year, ((DateTime)f02).Month, 1));
             cdamsg.SetProperty("F03", new string('X', 14));
@@ -239,7 +239,7 @@ namespace ALLALIX.Core.ICD.ITS
                         int.TryParse(f44.ToString(), out lengthToSubtract);
                     }
 
-                    cdamsg.SetProperty($"F46:{idx + 1}", Convert.ToInt32(0));
+                    cdamsg.SetProperty($"F46:{idx + 1}", 0);
 
                     var f48 = cdamsg.GetProperty($"F48:{idx + 1}");
                     if (f48 != null)
