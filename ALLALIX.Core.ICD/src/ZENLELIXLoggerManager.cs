@@ -37,17 +37,17 @@ namespace ALLALIX.Core.ICD
                 // only picked up through ReInitializeLog.
                 if (_loggerInstance is null || forceReload)
                 {
-                    string subMenuItem = "ICD";
+                    string loggerName = "ICD";
 
-                    // The entry assembly name picks the log sub-folder: "CDAPracticeSupport" when
-                    // it contains "CDA Practice Support", otherwise "ICD".
+                    // The entry assembly name picks the logger's name, which starts the log file's
+                    // name: "CDAPracticeSupport" when it contains "CDA Practice Support", otherwise "ICD".
                     if (Assembly.GetEntryAssembly().FullName.Contains("CDA Practice Support"))
                     {
-                        subMenuItem = "CDAPracticeSupport";
+                        loggerName = "CDAPracticeSupport";
                     }
 
                     //Instantiate with the constructor.
-                    _loggerInstance = new Logger(subMenuItem,
+                    _loggerInstance = new Logger(loggerName,
                         ICDConfigurationManager.GetValueFromSection("ICD", "ClaimsFolder"),
                         int.TryParse(ICDConfigurationManager.GetValueFromSection("ICD", "LogRetentionDays"), out int retentionDays) ? retentionDays : 7,
                         bool.TryParse(ICDConfigurationManager.GetValueFromSection("ICD", "EnableDebugLogs"), out bool debug) && debug, 10);
