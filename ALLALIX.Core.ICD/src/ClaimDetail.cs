@@ -34,8 +34,8 @@ namespace ALLALIX.Core.ICD
 
             XDocument doc = XDocument.Parse(claimDetail.SoapContent);
 
-            XNamespace ns1 = "http://www.w3.org/2005/08/addressing";
-            claimDetail.MessageId = doc.Descendants(ns1 + "MessageID").FirstOrDefault().Value;
+            XNamespace addressingNs = "http://www.w3.org/2005/08/addressing";
+            claimDetail.MessageId = doc.Descendants(addressingNs + "MessageID").FirstOrDefault().Value;
 
             XNamespace ns = "urn:hiec:v1";
             claimDetail.CdanetFormat = doc.Descendants(ns + "Format").FirstOrDefault().Value;

@@ -184,8 +184,7 @@ namespace ALLALIX.Core.ICD
                     }
                     else
                     {
-                        FileInfo f2 = new FileInfo(currentFileName);
-                        f2.MoveTo(newFileName);
+                        new FileInfo(currentFileName).MoveTo(newFileName);
                     }
 
                     success = true;

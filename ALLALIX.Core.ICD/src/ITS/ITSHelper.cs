@@ -382,8 +382,8 @@ namespace ALLALIX.Core.ICD.ITS
                                             // A zero timeout makes this a try-lock: if a download
                                             // is already running, this send skips it instead of
                                             // waiting.
-                                            bool lockAquired = await Sync.WaitAsync(0).ConfigureAwait(false);
-                                            if (!lockAquired)
+                                            bool lockAcquired = await Sync.WaitAsync(0).ConfigureAwait(false);
+                                            if (!lockAcquired)
                                             {
                                                 ZENLELIXLoggerManager.Logger.Debug("A GetNCPL is in progress by another thread, therefore not calling GetNCPL.");
                                             }
