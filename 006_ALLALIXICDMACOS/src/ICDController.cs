@@ -50,7 +50,7 @@ namespace ALLALIX.ICD.MACOS
                 WebResponse webResponse = new() { Response = "", StatusCode = "0" };
                 string payload = (string)jvalues["Payload"];
 
-                //For local Kestrel end points we signify a transport by seeting a non zero value on the appropriate web method
+                //For local Kestrel end points we signify a transport by setting a non zero value on the appropriate web method
                 TransactionDetail transaction = new(payload, ClaimProcessor.InstallationId, ICDInstance.ClaimProcessor.ITSHelper);
                 transaction.TransmissionMethod = TransmissionMethod.API;
                 if (transaction.CdaMsg is CDAnetMessage.InvalidTransaction)

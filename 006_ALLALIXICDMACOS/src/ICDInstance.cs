@@ -166,7 +166,7 @@ namespace ALLALIX.ICD.MACOS
             {
                 ZENLELIXLoggerManager.Logger.Info("Disposing ICD file watcher.");
                 IcdFileWatcher.EnableRaisingEvents = false;
-                IcdFileWatcher?.Dispose();
+                IcdFileWatcher.Dispose();
                 ZENLELIXLoggerManager.Logger.Info("ICD file watcher disposed.");
             }
 
@@ -175,13 +175,13 @@ namespace ALLALIX.ICD.MACOS
             ClaimProcessor?.Dispose();
             if (CertificateManager != null)
             {
-                CertificateManager?.Stop();
+                CertificateManager.Stop();
                 ZENLELIXLoggerManager.Logger.Info("CertificateManager Stopped.");
             }
             if (webHost != null)
             {
-                webHost?.StopAsync(TimeSpan.FromSeconds(10)).Wait();
-                webHost?.Dispose();
+                webHost.StopAsync(TimeSpan.FromSeconds(10)).Wait();
+                webHost.Dispose();
                 ZENLELIXLoggerManager.Logger.Info("WebHost Stopped.");
             }
             //END Kestrel WebHost

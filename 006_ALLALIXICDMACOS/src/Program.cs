@@ -32,9 +32,8 @@ namespace ALLALIX.ICD.MACOS
                 }
                 if (string.IsNullOrWhiteSpace(installationId) || installationId == Guid.Empty.ToString())
                 {
-                    ZENLELIXLoggerManager.Logger.Error("Installation Id can not be added to the ICD.ini file after " +
-                        "5" +
-                        " retries. See ICD log for more details. exiting the application now.");
+                    ZENLELIXLoggerManager.Logger.Error("Installation Id can not be added to the ICD.ini file after 5 retries. " +
+                        "See ICD log for more details. exiting the application now.");
                     return exitCode;
                 }
                 else
@@ -103,13 +102,13 @@ namespace ALLALIX.ICD.MACOS
         {
             try
             {
-                //2. If not found in ini, generate a new id and add it to ini file.
-                string INIFilePath = AppDomain.CurrentDomain.BaseDirectory + "ICD.ini";
+                //If not found in ini, generate a new id and add it to ini file.
+                string iniFilePath = AppDomain.CurrentDomain.BaseDirectory + "ICD.ini";
                 var iniParser = FileIniCustomDataParser.GetParser();
-                var data = iniParser.ReadFile(INIFilePath);
+                var data = iniParser.ReadFile(iniFilePath);
                 string installationId = Guid.NewGuid().ToString();
                 data["ICD"]["InstallationID"] = installationId;
-                iniParser.WriteFile(INIFilePath, data, null);
+                iniParser.WriteFile(iniFilePath, data, null);
                 ICDConfigurationManager.ReloadICDConfigurations();
                 ZENLELIXLoggerManager.Logger.Info("New InstallationId generated and added to ini. InstallationId: " + installationId);
             }
