@@ -10,5 +10,5 @@ mkdir -p /tmp/ICD/claims /tmp/ICD/ccdws/CCD1
 services=$!
 trap 'kill $services 2>/dev/null' EXIT
 sleep 3
-cd 006_ALLALIXICDMACOS/bin/Debug/net10.0
+cd ALLALIX.ICD.MACOS/bin/Debug/net10.0
 dotnet ICD.dll "$@"

@@ -84,7 +84,7 @@ namespace ICD.Tests
         /// The shipped ICD.ini, its paths moved to a folder and its URLs to the stand-in.
         /// </summary>
         public string IniText(string folder, string installationId, int webPort) =>
-            File.ReadAllText(Path.Combine(RepositoryRoot, "006_ALLALIXICDMACOS", "src", "ICD.ini"))
+            File.ReadAllText(Path.Combine(RepositoryRoot, "ALLALIX.ICD.MACOS", "src", "ICD.ini"))
             .Replace("/tmp/ICD", folder)
             .Replace(":7080", ":" + Settings.HttpPort)
             .Replace(":7443", ":" + Settings.NetworkPort)

@@ -19,7 +19,7 @@ namespace ICD.Tests
         /// </summary>
         private string ProgramFolder(string folder)
         {
-            var built = Path.Combine(IcdEnvironment.RepositoryRoot, "006_ALLALIXICDMACOS", AppContext.BaseDirectory.Substring(AppContext.BaseDirectory.IndexOf("bin" + Path.DirectorySeparatorChar)));
+            var built = Path.Combine(IcdEnvironment.RepositoryRoot, "ALLALIX.ICD.MACOS", AppContext.BaseDirectory.Substring(AppContext.BaseDirectory.IndexOf("bin" + Path.DirectorySeparatorChar)));
             var program = Path.Combine(folder, "program");
             foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
             {
