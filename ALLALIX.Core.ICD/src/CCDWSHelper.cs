@@ -130,12 +130,11 @@ namespace ALLALIX.Core.ICD
                 ZENLELIXLoggerManager.Logger.Info($"CCDWSTimeout value not configured under ICD section. Using default value: {timeoutValue} milliseconds");
             }
 
-            HttpClient httpClient = new HttpClient(httpClientHandler)
+            return new HttpClient(httpClientHandler)
             {
                 Timeout = TimeSpan.FromMilliseconds(double.Parse(timeoutValue)),
                 DefaultRequestHeaders = { Accept = { new MediaTypeWithQualityHeaderValue("application/json") } }
             };
-            return httpClient;
         }
 
         private bool ServerCertificateCustomValidation(HttpRequestMessage requestMessage, X509Certificate2 certificate,

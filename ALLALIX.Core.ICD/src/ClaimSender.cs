@@ -83,10 +83,9 @@ namespace ALLALIX.Core.ICD
                 // signals its timeout.
                 while (ex != null)
                 {
-                    var taskCanceledException = ex as TaskCanceledException;
-                    if (taskCanceledException != null)
+                    if (ex is TaskCanceledException canceledException)
                     {
-                        taskCancelledException = taskCanceledException;
+                        taskCancelledException = canceledException;
                         break;
                     }
                     if (ex.InnerException == null)
@@ -142,13 +141,11 @@ namespace ALLALIX.Core.ICD
                 ZENLELIXLoggerManager.Logger.Debug($"NetworkEndpointTimeout value not set. Using {configuredTimeout} seconds as default value.");
             }
 
-            var httpClient = new HttpClient(handler)
+            return new HttpClient(handler)
             {
                 Timeout = TimeSpan.FromSeconds(configuredTimeout),
-                DefaultRequestHeaders = { Accept = { new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/xml") } },
-
+                DefaultRequestHeaders = { Accept = { new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/xml") } }
             };
-            return httpClient;
         }
 
         /// <summary>
