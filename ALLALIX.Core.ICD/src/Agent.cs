@@ -222,7 +222,7 @@ namespace ALLALIX.Core.ICD
                 return criticalError;
             }
 
-            var content = new StringContent(SOAPFormat.buildPayload(aClaim, cdanetMessage.A03).OuterXml, Encoding.UTF8, "application/xml");
+            var content = new StringContent(SOAPFormat.BuildPayload(aClaim, cdanetMessage.A03).OuterXml, Encoding.UTF8, "application/xml");
 
             var handler = new HttpClientHandler()
             {

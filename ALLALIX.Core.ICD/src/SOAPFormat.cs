@@ -12,7 +12,7 @@ namespace ALLALIX.Core.ICD
         /// Builds the SOAP envelope by string concatenation and parses it; the payload is escaped,
         /// so markup characters such as &lt; or &amp; travel as text.
         /// </summary>
-        public static XmlDocument buildPayload(string payload, string Format)
+        public static XmlDocument BuildPayload(string payload, string format)
         {
             var envelope = new System.Text.StringBuilder();
 
@@ -43,9 +43,9 @@ namespace ALLALIX.Core.ICD
             envelope.Append(@"<SOAP-ENV:Body>" + Environment.NewLine);
             envelope.Append(@"<ccd:request xmlns:ccd=""urn:hiec:v1"">" + Environment.NewLine);
             envelope.Append(@"<ccd:Format>");
-            // Only the first character of Format is dropped, so "A04" becomes "CDANET04"; an empty
-            // Format throws here.
-            envelope.Append(@"CDANET" + Format.Substring(1));
+            // Only the first character of format is dropped, so "A04" becomes "CDANET04"; an empty
+            // format throws here.
+            envelope.Append(@"CDANET" + format.Substring(1));
             envelope.Append(@"</ccd:Format>" + Environment.NewLine);
             envelope.Append(@"<ccd:Value>");
             envelope.Append(System.Security.SecurityElement.Escape(payload));

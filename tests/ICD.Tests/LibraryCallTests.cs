@@ -68,7 +68,7 @@ namespace ICD.Tests
             Assert.Equal("000101", detail.OfficeSequenceNumber);
 
             // The older envelope carries markup in the payload as text.
-            Assert.Equal("A<B&C", SOAPFormat.buildPayload("A<B&C", "A04").GetElementsByTagName("ccd:Value")[0].InnerText.Trim());
+            Assert.Equal("A<B&C", SOAPFormat.BuildPayload("A<B&C", "A04").GetElementsByTagName("ccd:Value")[0].InnerText.Trim());
         }
 
         [Fact]
