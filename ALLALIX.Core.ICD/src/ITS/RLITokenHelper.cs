@@ -88,8 +88,8 @@ namespace ALLALIX.Core.ICD.ITS
                         }
 
                         CertificateDetail details = CertificateHelper.GetCertificateDetails(clientCertificate);
-                        string sentJson = String.Format("Transaction Id: {0}{1}{2}", submitTokenRequest.TransactionId, Environment.NewLine, details);
-                        ZENLELIXLoggerManager.Logger.Debug($"Sending SubmitTokens request to RLI.{Environment.NewLine}Request: {sentJson}");
+                        string requestDetails = String.Format("Transaction Id: {0}{1}{2}", submitTokenRequest.TransactionId, Environment.NewLine, details);
+                        ZENLELIXLoggerManager.Logger.Debug($"Sending SubmitTokens request to RLI.{Environment.NewLine}Request: {requestDetails}");
 
                         httpClient.DefaultRequestHeaders.Accept.Add(
                             new MediaTypeWithQualityHeaderValue("application/json"));
