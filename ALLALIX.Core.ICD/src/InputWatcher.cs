@@ -266,13 +266,13 @@ namespace ALLALIX.Core.ICD
                 // response, so the sender is always answered.
                 if (transaction.CdaMsg is CDAnetMessage.InvalidTransaction)
                 {
-                    var StatusCode = "3002";
+                    var statusCode = "3002";
                     ZENLELIXLoggerManager.Logger.Error("Received transaction payload is invalid, Payload: " + inputFileData);
                     // On this path the office sequence number is written as-is, unlike the success
                     // path, which strips leading zeros.
-                    result = transaction.OfficeSequenceNumber + "," + StatusCode + "," + FileActions.GetFileExtension(inputFileInfo) + ",";
-                    var errorMessage = ClaimProcessor.GetErrorMessage(StatusCode);
-                    ClaimProcessor.ITSHelper.SendException(errorMessage, StatusCode);
+                    result = transaction.OfficeSequenceNumber + "," + statusCode + "," + FileActions.GetFileExtension(inputFileInfo) + ",";
+                    var errorMessage = ClaimProcessor.GetErrorMessage(statusCode);
+                    ClaimProcessor.ITSHelper.SendException(errorMessage, statusCode);
                 }
                 else
                 {
