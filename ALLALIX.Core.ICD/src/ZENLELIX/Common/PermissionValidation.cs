@@ -1,5 +1,4 @@
 using System.IO;
-using System.Security.AccessControl;
 using Mono.Unix;
 namespace ZENLELIX.Common
 {
@@ -36,8 +35,7 @@ namespace ZENLELIX.Common
         /// </summary>
         public bool IsAccessAvailable(string path)
         {
-            DirectoryInfo dInfo = new DirectoryInfo(path);
-            DirectorySecurity dSecurity = dInfo.GetAccessControl();
+            new DirectoryInfo(path).GetAccessControl();
             return true;
 
         }
